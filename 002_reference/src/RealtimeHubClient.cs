@@ -481,7 +481,7 @@ namespace RealtimeHub
                 return;
 
             uint size = 0;
-            while (SteamNetworking.IsP2PPacketAvailable(ref size, Channel))
+            while (SteamNetworking.IsP2PPacketAvailable(out size, Channel))
             {
                 byte[] buffer = new byte[size];
                 uint read = 0;
@@ -833,8 +833,8 @@ namespace RealtimeHub
         private void SendState()
         {
             scrController controller = scrController.instance;
-            PlanetState red;
-            PlanetState blue;
+            PlanetState red = default(PlanetState);
+            PlanetState blue = default(PlanetState);
             bool inWorld = IsSynchronizedWorld() && TryCapturePlanetTransforms(controller, out red, out blue);
             if (!inWorld)
             {

@@ -57,10 +57,10 @@ namespace RealtimeHub
             }
             if (action == "tag" && target == LocalId)
             {
-                if (settings.TagMode == TagMode.PowerDown) localFrozenUntil = Time.unscaledTime + 5f;
+                if (settings.TagMode == TagMode.Normal) localFrozenUntil = Time.unscaledTime + 5f;
                 else if (settings.TagMode == TagMode.Infection) localFrozenUntil = Time.unscaledTime + 2f;
             }
-            if (action == "tag" && actor == LocalId && settings.TagMode == TagMode.PowerDown)
+            if (action == "tag" && actor == LocalId && settings.TagMode == TagMode.Normal)
             {
                 localGraceUntil = Time.unscaledTime + 3f;
             }

@@ -602,7 +602,7 @@ namespace RealtimeHub
 		private void ApplyTag(ulong tagger, ulong runner)
 		{
 			string runnerName = GetPlayerName(runner);
-			if (settings.TagMode == TagMode.Transfer)
+			if (settings.TagMode == TagMode.Normal)
 			{
 				tagAssignments[tagger] = false;
 				tagAssignments[runner] = true;
@@ -622,7 +622,7 @@ namespace RealtimeHub
 				tagAnnouncement = runnerName + " was eliminated.";
 			}
 			SendTagState("tag", tagger, runner, tagAnnouncement);
-			if (settings.TagMode != TagMode.Transfer && CountActiveRunners() <= 0) FinishTagRound("Taggers win.");
+			if (settings.TagMode != TagMode.Normal && CountActiveRunners() <= 0) FinishTagRound("Taggers win.");
 		}
 
 		private void SetGrace(ulong id, float seconds)

@@ -68,7 +68,7 @@ namespace RealtimeHub
                 ? hub.StationSpawn : hub.IslandSpawn;
             TeleportLocal(destination, destinationPosition);
             screen = settings.Mode == RoomMode.Tag && isHost
-                ? RoomScreen.TagLobby : RoomScreen.Closed;
+                ? RoomScreen.TagSetup : RoomScreen.Closed;
             SetPlayerResponsive(screen == RoomScreen.Closed);
             UpdateStationBoard();
         }
