@@ -174,6 +174,7 @@ namespace RealtimeHub
 
             if (screen == RoomScreen.Closed) DrawRemoteNamesAndPresence();
             if (roomActive) DrawTagOverlay();
+            if (roomActive && screen == RoomScreen.Closed) DrawRoomToolbar();
             if (screen == RoomScreen.Closed)
             {
                 GUI.color = previousColor;

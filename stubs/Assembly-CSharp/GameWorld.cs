@@ -57,12 +57,13 @@ internal static class GameWorld
         ADOBase.currentLevel = level;
         BuildController(floors, true, level);
         levelFloor = 0;
+        scrController.instance.currentState = States.Start;
         PlaceBoth(floors[0]);
         PlaySong(level);
     }
 
-    // The host's part of a frame: the level starts once the player presses on from
-    // Start, and on autoplay the planets advance one floor a beat until the end.
+    // The host's part of a frame: the level leaves Start once the player presses a
+    // key or the level is skipped to, and on autoplay the planets advance one floor a beat until the end.
     internal static void Tick()
     {
         scrController controller = scrController.instance;
@@ -70,7 +71,7 @@ internal static class GameWorld
         {
             return;
         }
-        if (controller.currentState == States.Start && controller.levelWasSkipped)
+        if (controller.currentState == States.Start && (controller.levelWasSkipped || Input.pressedThisFrame.Count > 0))
         {
             controller.currentState = States.PlayerControl;
             nextBeatAt = Time.unscaledTime + Beat;
