@@ -579,10 +579,10 @@ namespace RealtimeHub
 			for (int t = 0; t < taggers.Count; t++)
 			{
 				ulong tagger = taggers[t];
-				if (GetGraceUntil(tagger) > Time.unscaledTime) continue;
 				for (int r = 0; r < runners.Count; r++)
 				{
 					ulong runner = runners[r];
+					if (GetGraceUntil(runner) > Time.unscaledTime) continue;
 					if (Vector3.Distance(positions[tagger], positions[runner]) <= 1.05f)
 					{
 						ApplyTag(tagger, runner);
