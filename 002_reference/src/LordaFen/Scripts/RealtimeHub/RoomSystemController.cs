@@ -395,7 +395,7 @@ namespace RealtimeHub
         {
             if (localSocket == null || localPeerEndpoints.Count == 0) return;
             try {
-                while (localSocket.Available > 0) {
+                while (localSocket != null && localSocket.Available > 0) {
                     IPEndPoint remote = new IPEndPoint(IPAddress.Loopback, 0);
                     byte[] data = localSocket.Receive(ref remote);
                     if (!IPAddress.IsLoopback(remote.Address)) continue;
