@@ -328,6 +328,8 @@ namespace RealtimeHub
 
             {
 
+                settingsReturnScreen = RoomScreen.Closed;
+
                 screen = RoomScreen.Settings;
 
                 SetPlayerResponsive(false);
