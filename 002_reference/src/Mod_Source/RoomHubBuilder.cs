@@ -516,7 +516,7 @@ namespace RealtimeHub {
 			Vector2 center = stationCenter + side * 60f;
 			for (int x = -5; x <= 4; x++) {
 				for (int y = -5; y <= 4; y++) {
-					Vector2 position = center + new Vector2(x, y);
+					Vector2 position = center + new Vector2(x + 0.5f, y + 0.5f);
 					bool border = x == -5 || x == 4 || y == -5 || y == 4;
 					Color color = border
 						? new Color(0.92f, 0.18f, 0.22f)
