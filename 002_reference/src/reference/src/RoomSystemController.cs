@@ -197,7 +197,7 @@ namespace RealtimeHub
 				}
 				observedControllerState = controllerState;
 			}
-			if (controllerState != States.Won && !RealtimeHubClient.IsSynchronizedWorld()) levelWinReported = false;
+			if (controllerState != States.Won || !RealtimeHubClient.IsSynchronizedWorld()) levelWinReported = false;
 
 			scrFloor floor = c.currFloor;
 
