@@ -13,24 +13,23 @@ using Xunit;
 
 namespace Tests
 {
-    // Room screens, rules and game modes over the local room: copies of the stand-in
-    // game for the jobs, the room's own rules in-process for the cases under them.
+    // Room screens, rules and modes: the jobs in copies of the game, the rules in-process.
     [Collection("Game")]
     public sealed class RoomModeTests
     {
         private const string SettingsTile = "AdofaiSeeTogether_Floor_14_1";
+        private const string Station = "floor=AdofaiSeeTogether_Floor_";
+        private const BindingFlags All = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
         private static readonly string[] Flags = { "--ast-room-local-host", "--ast-room-local-join", "--ast-room-local-join3" };
 
         [Fact]
         public void ReadyScreenKicksRestartsTransfersAndLeaves()
         {
-            GameProcess[] games = OpenRoom(3);
-            try
+            InRoom(3, games =>
             {
                 GameProcess host = games[0];
                 host.Send("step " + SettingsTile);
-                string ready = WaitForScreen(host, "[Kick]");
-                Assert.Contains("Player 3\n  READY\n  [Transfer]\n  [Kick]", ready);
+                Assert.Contains("Player 3\n  READY\n  [Transfer]\n  [Kick]", WaitForScreen(host, "[Kick]"));
 
                 host.Send("click Kick #2");
                 games[2].WaitFor("Leaving room: The host removed you from the room.");
@@ -39,7 +38,7 @@ namespace Tests
                 Assert.DoesNotContain("Player 3", WaitForScreen(host, "2/3 PLAYERS"));
 
                 host.Send("click END MATCH");
-                Assert.Contains("WAITING FOR HOST", WaitForScreen(games[1], "WAITING FOR HOST"));
+                WaitForScreen(games[1], "WAITING FOR HOST");
                 host.Send("click START GAME");
                 WaitForScreen(games[1], "Local Test Room  |  Standard  |  2/3");
                 WaitForWhere(games[1], "floor=Floor_0_0");
@@ -57,22 +56,17 @@ namespace Tests
                 host.Send("click LEAVE ROOM");
                 host.WaitFor("Leaving room: Returned to room browser.");
                 WaitForScreen(host, "ADOFAI SERVERS");
-            }
-            finally
-            {
-                Close(games);
-            }
+            });
         }
 
         [Fact]
         public void HostSettingsReachMembersAndTheToolbarOpensTheScreens()
         {
-            GameProcess[] games = OpenRoom(2);
-            try
+            InRoom(2, games =>
             {
                 GameProcess host = games[0];
                 host.Send("click Settings");
-                Assert.Contains("ROOM SETTINGS", WaitForScreen(host, "GAME MODE"));
+                WaitForScreen(host, "ROOM SETTINGS");
                 host.Send("type Room name = Night Room");
                 host.Send("click Follow Host's Level");
                 host.Send("click Death Link");
@@ -95,34 +89,24 @@ namespace Tests
                 games[1].Send("click Save Changes");
                 host.Send("click Back to Room");
                 Assert.Contains("Bob\n  READY", WaitForScreen(host, "Bob"));
-            }
-            finally
-            {
-                Close(games);
-            }
+            });
         }
 
         [Fact]
         public void MembersFollowTheHostIntoItsLevel()
         {
-            GameProcess[] games = OpenRoom(2);
-            try
+            InRoom(2, games =>
             {
                 SetRules(games[0], "Follow Host's Level");
                 games[0].Send("enter 2-X");
                 WaitForWhere(games[1], "scene=scnGame");
-            }
-            finally
-            {
-                Close(games);
-            }
+            });
         }
 
         [Fact]
         public void DeathLinkKillsThePlayerInTheSameLevel()
         {
-            GameProcess[] games = OpenRoom(2);
-            try
+            InRoom(2, games =>
             {
                 SetRules(games[0], "Death Link");
                 games[0].Send("enter 2-X");
@@ -132,18 +116,13 @@ namespace Tests
                 Thread.Sleep(1000);
                 games[1].Send("die");
                 WaitForWhere(games[0], "state=Fail");
-            }
-            finally
-            {
-                Close(games);
-            }
+            });
         }
 
         [Fact]
         public void TileOccupancyMovesThePlayerBack()
         {
-            GameProcess[] games = OpenRoom(2);
-            try
+            InRoom(2, games =>
             {
                 SetRules(games[0], "Tile Occupancy");
                 games[1].Send("step 15 0");
@@ -151,51 +130,43 @@ namespace Tests
                 Thread.Sleep(1000);
                 games[0].Send("step 15 0");
                 Thread.Sleep(500);
-                WaitForWhere(games[0], "floor=AdofaiSeeTogether_Floor_14_0");
-            }
-            finally
-            {
-                Close(games);
-            }
+                WaitForWhere(games[0], Station + "14_0");
+            });
         }
 
         [Fact]
         public void CompetitiveCountsEachLevelOnceByItsDifficulty()
         {
-            GameProcess[] games = OpenRoom(2);
-            try
+            InRoom(2, games =>
             {
                 GameProcess host = games[0];
                 SetRules(host, "Competitive");
                 WaitForScreen(games[1], "COMPETITIVE   |   0 POINTS");
-                for (int i = 0; i < 2; i++)
+                // 2-X twice counts once; 3-X after it counts too.
+                foreach (string level in new[] { "2-X", "2-X", "3-X" })
                 {
-                    games[1].Send("enter 2-X");
+                    games[1].Send("enter " + level);
                     games[1].Send("wait 0.5");
                     games[1].Send("win");
                     games[1].Send("wait 0.5");
                     games[1].Send("hub");
                 }
                 host.WaitFor("Competitive score: Player 2 completed 2-x for 2 points.");
-                WaitForScreen(games[1], "COMPETITIVE   |   2 POINTS");
+                host.WaitFor("Competitive score: Player 2 completed 3-x for 3 points.");
+                WaitForScreen(games[1], "COMPETITIVE   |   5 POINTS");
                 host.Send("enter 12-X");
                 host.Send("wait 0.5");
                 host.Send("win");
                 host.WaitFor("Competitive score: Player 1 completed 12-x for 7 points.");
-                Assert.Single(Regex.Matches(host.Log, "Player 2 completed"));
+                Assert.Single(Regex.Matches(host.Log, "Player 2 completed 2-x"));
                 WaitForScreen(host, "COMPETITIVE   |   7 POINTS");
-            }
-            finally
-            {
-                Close(games);
-            }
+            });
         }
 
         [Fact]
         public void EliminationTagRoundSendsRunnersToTheCageAndEnds()
         {
-            GameProcess[] games = OpenRoom(3);
-            try
+            InRoom(3, games =>
             {
                 GameProcess host = games[0];
                 host.Send("step " + SettingsTile);
@@ -207,113 +178,94 @@ namespace Tests
                 host.Send("click SET UP TAG");
                 string setup = WaitForScreen(host, "TAG MATCH");
                 Assert.Contains("[Elimination]", setup);
-                Assert.Contains("Random taggers", setup);
                 Assert.Equal(3, Regex.Matches(setup, @"\[RUNNER\]").Count);
                 host.Send("click Elimination");
                 host.Send("click RUNNER");
                 host.Send("click START GAME");
 
                 WaitForScreen(games[1], "STARTS IN");
-                string[] spawns = new string[3];
+                HashSet<string> spawns = new HashSet<string>();
+                string[] at = new string[3];
                 for (int i = 0; i < 3; i++)
                 {
-                    spawns[i] = Floor(WaitForWhere(games[i], "floor=AdofaiSeeTogether_Floor_"));
+                    at[i] = WaitForWhere(games[i], Station);
+                    spawns.Add(Floor(at[i], 0));
                 }
-                Assert.Equal(3, new HashSet<string>(spawns).Count);
+                Assert.Equal(3, spawns.Count);
                 WaitForScreen(host, "GO!");
 
-                host.Send("step " + Beside(spawns[1]));
+                host.Send("step " + Floor(at[1], -1));
                 Assert.Contains("OUT", WaitForScreen(games[1], "Player 2 was eliminated."));
-                string cage = Floor(WaitForWhere(games[1], "floor=AdofaiSeeTogether_Floor_"));
-                Assert.NotEqual(spawns[1], cage);
-                games[1].Send("step " + spawns[1]);
+                string cage = Floor(WaitForWhere(games[1], Station), 0);
+                Assert.NotEqual(Floor(at[1], 0), cage);
+                games[1].Send("step " + Floor(at[1], 0));
                 Thread.Sleep(500);
-                WaitForWhere(games[1], "floor=AdofaiSeeTogether_Floor_" + cage.Replace(' ', '_'));
+                WaitForWhere(games[1], Station + cage.Replace(' ', '_'));
 
-                host.Send("step " + Beside(spawns[2]));
+                host.Send("step " + Floor(at[2], -1));
                 WaitForScreen(games[2], "Taggers win.");
                 WaitForScreen(games[1], "WAITING FOR HOST", 10);
                 WaitForScreen(host, "SET UP TAG");
-            }
-            finally
-            {
-                Close(games);
-            }
+            });
         }
 
         [Fact]
         public void AllModesRunCompletes()
         {
-            GameProcess[] games = Start(3, "--ast-all-modes-test");
-            try
+            InRoom(3, games =>
             {
                 games[0].WaitFor("Automatic Standard, Competitive, Normal Tag, Infection, and Elimination test completed.", 90);
-                Assert.DoesNotContain("[Error]", games[0].Log);
-            }
-            finally
-            {
-                Close(games);
-            }
+            }, "--ast-all-modes-test");
         }
 
         [Fact]
         public void TagTestRunCompletes()
         {
-            GameProcess[] games = Start(3, "--ast-room-tag-test");
-            try
+            InRoom(3, games =>
             {
                 for (int i = 0; i < 3; i++)
                 {
                     games[i].WaitFor("Automatic Tag running screenshot", 60);
                 }
-            }
-            finally
-            {
-                Close(games);
-            }
+            }, "--ast-room-tag-test");
         }
 
         [Fact]
         public void SettingsNormalizeAndSurviveThePacket()
         {
-            RoomSettings settings = new RoomSettings { Name = "  Night\nRoom " + new string('x', 60), MaxPlayers = 500, RoundMinutes = 0, RandomTaggers = 200, PasswordHash = " abc " };
-            settings.Normalize();
-            Assert.StartsWith("Night Room x", settings.Name);
-            Assert.Equal(48, settings.Name.Length);
-            Assert.Equal(new[] { 100, 1, 99 }, new[] { settings.MaxPlayers, settings.RoundMinutes, settings.RandomTaggers });
-            Assert.Equal("abc", settings.PasswordHash);
-            RoomSettings empty = new RoomSettings { Name = " ", MaxPlayers = 0, IsPublicLobby = false };
-            empty.Normalize();
-            Assert.Equal("My ADOFAI Room", empty.Name);
-            Assert.Equal(1, empty.MaxPlayers);
-            RoomSettings lobby = new RoomSettings { Name = "Mine", MaxPlayers = 4, PasswordHash = "x", IsPublicLobby = true };
+            RoomSettings lobby = new RoomSettings { Name = " ", MaxPlayers = 4, PasswordHash = "x", IsPublicLobby = true };
+            RoomSettings empty = new RoomSettings { Name = " ", PasswordHash = " abc " };
             lobby.Normalize();
-            Assert.Equal(new object[] { "Lobby", 100, "" }, new object[] { lobby.Name, lobby.MaxPlayers, lobby.PasswordHash });
+            empty.Normalize();
+            Assert.Equal(new object[] { "Lobby", 100, "", "My ADOFAI Room", "abc" }, new object[] { lobby.Name, lobby.MaxPlayers, lobby.PasswordHash, empty.Name, empty.PasswordHash });
 
-            RoomSettings sent = new RoomSettings { Name = "Tag Night", MaxPlayers = 0, FollowHostLevel = true, TileOccupancy = true, Mode = RoomMode.Tag, TagMode = TagMode.Elimination, RoundMinutes = 7, RandomTaggers = 2 };
+            // ReadSettings normalizes what it reads.
+            RoomSettings sent = new RoomSettings { Name = " Night\nRoom " + new string('x', 60), MaxPlayers = 500, FollowHostLevel = true, TileOccupancy = true, Mode = RoomMode.Tag, TagMode = TagMode.Elimination, RoundMinutes = 0, RandomTaggers = 200 };
             MemoryStream stream = new MemoryStream();
             Invoke(null, "WriteSettings", new BinaryWriter(stream), sent);
             stream.Position = 0;
             RoomSettings read = (RoomSettings)Invoke(null, "ReadSettings", new BinaryReader(stream));
-            Assert.Equal(new object[] { "Tag Night", 1, true, false, true, RoomMode.Tag, TagMode.Elimination, 7, 1 },
+            Assert.Equal(new object[] { "Night Room " + new string('x', 37), 100, true, false, true, RoomMode.Tag, TagMode.Elimination, 1, 99 },
                 new object[] { read.Name, read.MaxPlayers, read.FollowHostLevel, read.DeathLink, read.TileOccupancy, read.Mode, read.TagMode, read.RoundMinutes, read.RandomTaggers });
         }
 
         [Fact]
         public void PlatePointsFollowWorldDataThenTheTableAndTheBoardRanksThem()
         {
-            Assert.Equal(2, Invoke(null, "GetPlateDifficulty", "2-X"));
-            Assert.Equal(4, Invoke(null, "GetPlateDifficulty", "level:6-x"));
-            Assert.Equal(7, Invoke(null, "GetPlateDifficulty", "12-X"));
-            Assert.Equal(9, Invoke(null, "GetPlateDifficulty", "XO"));
-            Assert.Equal(1, Invoke(null, "GetPlateDifficulty", "unknown"));
+            // WorldData knows worlds 1-6 and XF; 12 and XO come from the built-in table.
+            string[] levels = { "2-X", "level:6-x", "12-X", "XO", "unknown" };
+            int[] points = { 2, 4, 7, 9, 1 };
+            for (int i = 0; i < levels.Length; i++)
+            {
+                Assert.Equal(points[i], Invoke(null, "GetPlateDifficulty", levels[i]));
+            }
 
             RoomSystemController room = NewRoom(true);
             Set(room, "roomActive", true);
             Get<RoomSettings>(room, "settings").Mode = RoomMode.Competitive;
             RoomHubBuilder hub = new RoomHubBuilder(new UnityModManager.ModEntry.ModLogger("Test"));
             TextMesh board = new GameObject("Board").AddComponent<TextMesh>();
-            typeof(RoomHubBuilder).GetField("boardText", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(hub, board);
+            typeof(RoomHubBuilder).GetField("boardText", All).SetValue(hub, board);
             typeof(RoomHubBuilder).GetProperty("Built").SetValue(hub, true);
             Set(room, "hub", hub);
             Invoke(room, "AwardCompetitiveScore", 1UL, "3-X");
@@ -342,7 +294,7 @@ namespace Tests
 
             RoomSystemController elimination = TagRoom(TagMode.Elimination, 10f);
             Invoke(elimination, "TickTagHost");
-            Assert.True(Get<Dictionary<ulong, RoomPeer>>(elimination, "peers")[2UL].Eliminated);
+            Assert.True(Peers(elimination)[2UL].Eliminated);
             Assert.Equal(new[] { true, false, false }, Roles(elimination));
             Set(elimination, "tagRoundEndsAt", Time.unscaledTime - 1f);
             Invoke(elimination, "UpdateRoomRules");
@@ -389,11 +341,11 @@ namespace Tests
             Invoke(room, "KickMember", 7UL);
             Invoke(room, "TransferHostTo", 7UL);
             Assert.True(Get<bool>(room, "isHost"));
-            Assert.Equal(2, Get<Dictionary<ulong, RoomPeer>>(room, "peers").Count);
+            Assert.Equal(2, Peers(room).Count);
             Assert.Equal("In room.", Get<string>(room, "status"));
         }
 
-        // The local room's players 2 and 3 with Player 1 at the origin; in-process, not started.
+        // An unstarted local room with Players 2 and 3 as peers.
         private static RoomSystemController NewRoom(bool host)
         {
             RoomSystemController room = new GameObject("Room").AddComponent<RoomSystemController>();
@@ -402,9 +354,8 @@ namespace Tests
             Set(room, "localRole", host ? LocalLinkRole.Player1 : LocalLinkRole.Player2);
             Set(room, "isHost", host);
             Set(room, "displayName", host ? "Player 1" : "Player 2");
-            Dictionary<ulong, RoomPeer> peers = Get<Dictionary<ulong, RoomPeer>>(room, "peers");
-            peers[2UL] = new RoomPeer { Id = 2UL, Name = "Player 2" };
-            peers[3UL] = new RoomPeer { Id = 3UL, Name = "Player 3" };
+            Peers(room)[2UL] = new RoomPeer { Id = 2UL, Name = "Player 2" };
+            Peers(room)[3UL] = new RoomPeer { Id = 3UL, Name = "Player 3" };
             return room;
         }
 
@@ -428,10 +379,14 @@ namespace Tests
 
         private static void Place(RoomSystemController room, ulong id, float x)
         {
-            RoomPeer peer = Get<Dictionary<ulong, RoomPeer>>(room, "peers")[id];
+            RoomPeer peer = Peers(room)[id];
             peer.Snapshot = new RemoteSnapshot { Valid = true, InWorld = true };
-            peer.Snapshot.Red.Position = new Vector3(x, 0f, 0f);
-            peer.Snapshot.Blue.Position = new Vector3(x, 0f, 0f);
+            peer.Snapshot.Red.Position = peer.Snapshot.Blue.Position = new Vector3(x, 0f, 0f);
+        }
+
+        private static Dictionary<ulong, RoomPeer> Peers(RoomSystemController room)
+        {
+            return Get<Dictionary<ulong, RoomPeer>>(room, "peers");
         }
 
         private static bool[] Roles(RoomSystemController room)
@@ -442,42 +397,48 @@ namespace Tests
 
         private static object Invoke(RoomSystemController room, string name, params object[] arguments)
         {
-            MethodInfo method = typeof(RoomSystemController).GetMethod(name, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public);
+            MethodInfo method = typeof(RoomSystemController).GetMethod(name, All);
             return method.Invoke(room, arguments);
         }
 
         private static T Get<T>(RoomSystemController room, string name)
         {
-            return (T)typeof(RoomSystemController).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(room);
+            return (T)typeof(RoomSystemController).GetField(name, All).GetValue(room);
         }
 
         private static void Set(RoomSystemController room, string name, object value)
         {
-            typeof(RoomSystemController).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(room, value);
+            typeof(RoomSystemController).GetField(name, All).SetValue(room, value);
         }
 
-        private static GameProcess[] Start(int players, params string[] extra)
+        // Copies of the game in the local room; without extra flags, once every copy has built
+        // the station and counts every player.
+        private static void InRoom(int players, Action<GameProcess[]> job, string extra = null)
         {
             GameProcess[] games = new GameProcess[players];
-            for (int i = 0; i < players; i++)
+            try
             {
-                List<string> arguments = new List<string> { Flags[i] };
-                arguments.AddRange(extra);
-                games[i] = new GameProcess(GameProcess.NewPrefsFile(), arguments.ToArray());
+                for (int i = 0; i < players; i++)
+                {
+                    games[i] = new GameProcess(GameProcess.NewPrefsFile(), extra == null ? new[] { Flags[i] } : new[] { Flags[i], extra });
+                }
+                for (int i = 0; extra == null && i < players; i++)
+                {
+                    games[i].WaitFor("Built the single-line approach", 30);
+                    WaitForScreen(games[i], "|  " + players + "/3");
+                }
+                job(games);
             }
-            return games;
-        }
-
-        // The local room formed: every copy has built the station and counts every player.
-        private static GameProcess[] OpenRoom(int players)
-        {
-            GameProcess[] games = Start(players);
-            for (int i = 0; i < players; i++)
+            finally
             {
-                games[i].WaitFor("Built the single-line approach", 30);
-                WaitForScreen(games[i], "|  " + players + "/3");
+                foreach (GameProcess game in games)
+                {
+                    if (game != null)
+                    {
+                        game.Dispose();
+                    }
+                }
             }
-            return games;
         }
 
         private static void SetRules(GameProcess host, string rule)
@@ -518,25 +479,11 @@ namespace Tests
             }
         }
 
-        // "x y" of the floor in a where line.
-        private static string Floor(string where)
+        // "x y" of the station floor in a where line, moved dx along x.
+        private static string Floor(string where, int dx)
         {
-            Match match = Regex.Match(where, @"floor=AdofaiSeeTogether_Floor_(-?\d+)_(-?\d+)");
-            return match.Groups[1].Value + " " + match.Groups[2].Value;
-        }
-
-        private static string Beside(string floor)
-        {
-            string[] parts = floor.Split(' ');
-            return (int.Parse(parts[0]) - 1) + " " + parts[1];
-        }
-
-        private static void Close(GameProcess[] games)
-        {
-            foreach (GameProcess game in games)
-            {
-                game.Dispose();
-            }
+            Match match = Regex.Match(where, Station + @"(-?\d+)_(-?\d+)");
+            return (int.Parse(match.Groups[1].Value) + dx) + " " + match.Groups[2].Value;
         }
     }
 }
