@@ -22,6 +22,7 @@ internal static class Program
     private static UnityModManager.ModEntry modEntry;
     private static float resumeAt;
     private static bool quitting;
+    private static bool showScreen;
 
     private static int Main(string[] args)
     {
@@ -51,6 +52,10 @@ internal static class Program
                 Run(command.Trim());
             }
             PlayerLoop.RunFrame(delta, Update);
+            if (showScreen)
+            {
+                PrintScreen();
+            }
             if (GuiRecorder.Pending)
             {
                 Console.WriteLine("[ADOFAI] Nothing on the screen answers that.");
@@ -192,12 +197,8 @@ internal static class Program
                 }
                 break;
             case "screen":
-                Console.WriteLine("[ADOFAI] Screen:");
-                for (int i = 0; i < GuiRecorder.lastPass.Count; i++)
-                {
-                    Console.WriteLine("  " + GuiRecorder.lastPass[i]);
-                }
-                Console.WriteLine("[ADOFAI] End of screen.");
+                // Printed after this frame, so that it shows what the last command did.
+                showScreen = true;
                 break;
             case "where":
                 Console.WriteLine("[ADOFAI] scene=" + SceneManager.GetActiveScene().name + " state=" + controller.currentState +
@@ -223,6 +224,17 @@ internal static class Program
                 Console.WriteLine("[ADOFAI] Unknown command " + verb + ".");
                 break;
         }
+    }
+
+    private static void PrintScreen()
+    {
+        showScreen = false;
+        Console.WriteLine("[ADOFAI] Screen:");
+        for (int i = 0; i < GuiRecorder.lastPass.Count; i++)
+        {
+            Console.WriteLine("  " + GuiRecorder.lastPass[i]);
+        }
+        Console.WriteLine("[ADOFAI] End of screen.");
     }
 
     // A floor of the active scene, by name or by "x y" position.
