@@ -171,9 +171,18 @@ namespace UnityEngine
                     continue;
                 }
                 MethodInfo method = behaviour.GetType().GetMethod(methodName, AnyInstance, null, Type.EmptyTypes, null);
-                if (method != null)
+                if (method == null)
+                {
+                    continue;
+                }
+                try
                 {
                     method.Invoke(behaviour, null);
+                }
+                catch (TargetInvocationException exception)
+                {
+                    // Unity logs an exception thrown by a callback and goes on with the frame.
+                    Console.WriteLine("[Unity] [Exception] " + exception.InnerException);
                 }
             }
         }
