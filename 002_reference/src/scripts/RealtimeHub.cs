@@ -80,7 +80,7 @@ internal sealed class RoomSettings {
     public void ApplyToLobby(Lobby lobby) {
         Normalize();
         lobby.SetData("ast_mod", "see-together");
-        lobby.SetData("ast_protocol", "11");
+        lobby.SetData("ast_protocol", "12");
         lobby.SetData("ast_name", Name);
         lobby.SetData("ast_desc", Description);
         lobby.SetData("ast_mode", ((int)Mode).ToString(CultureInfo.InvariantCulture));
