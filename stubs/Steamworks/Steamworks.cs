@@ -227,7 +227,8 @@ namespace Steamworks
 
     internal static class LocalUser
     {
-        internal static readonly bool Ready;
+        // Not readonly: a test turns Steam off in its own process.
+        internal static bool Ready;
         internal static readonly ulong Id;
         internal static readonly string Name;
 
@@ -267,6 +268,16 @@ namespace Steamworks
             LobbyState state;
             Lobbies.TryGetValue(id, out state);
             return state;
+        }
+
+        // Tests only: another user takes over a lobby the local user made, as if that user had made it.
+        internal static void HandOver(ulong lobbyId, ulong owner)
+        {
+            LobbyState state = Find(lobbyId);
+            state.Members.Remove(LocalUser.Id);
+            state.MemberData.Remove(LocalUser.Id);
+            state.Members.Add(owner);
+            state.Owner = owner;
         }
 
         internal static string Lookup(Dictionary<string, string> data, string key)
