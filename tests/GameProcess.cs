@@ -15,7 +15,12 @@ namespace Tests
         private readonly List<string> lines = new List<string>();
         private int mark;
 
-        public GameProcess(string prefsFile, params string[] arguments)
+        public GameProcess(string prefsFile, params string[] arguments) : this(null, prefsFile, arguments)
+        {
+        }
+
+        // environment: more settings for this copy, e.g. AST_STEAM_OFF.
+        public GameProcess(Dictionary<string, string> environment, string prefsFile, params string[] arguments)
         {
             string build = Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/')));
             string game = Path.Combine(RepoRoot(), "stubs", "ADOFAI", "bin", build, "net10.0", "ADOFAI.dll");
@@ -26,6 +31,13 @@ namespace Tests
                 start.ArgumentList.Add(argument);
             }
             start.Environment["AST_PLAYERPREFS"] = prefsFile;
+            if (environment != null)
+            {
+                foreach (KeyValuePair<string, string> setting in environment)
+                {
+                    start.Environment[setting.Key] = setting.Value;
+                }
+            }
             start.RedirectStandardInput = true;
             start.RedirectStandardOutput = true;
             start.UseShellExecute = false;
