@@ -72,13 +72,16 @@ namespace Tests
         }
 
         [Fact]
-        public void JoinRefusesAWrongPasswordAndOpensTheReadyScreenWithTheRightOne()
+        public void JoinChecksThePasswordAndEnterOpensTheMainLobby()
         {
             Lobby lobby = OtherUsersRoom(new RoomSettings { Name = "Locked Room", PasswordHash = OpenSesameHash });
+            OtherUsersRoom(new RoomSettings { IsPublicLobby = true });
             OpenBrowser();
             TypeInto("PASSWORD", "open sesame!");
             Assert.Contains("That room password is incorrect.", Click("JOIN"));
             Assert.Equal(1, lobby.MemberCount);
+            Assert.Contains("MAIN LOBBY\nLobby\nSTANDARD\n2/100 PLAYERS", Click("ENTER"));
+            Click("LEAVE ROOM");
 
             TypeInto("PASSWORD", "open sesame");
             string screen = Click("JOIN");
