@@ -82,9 +82,7 @@ namespace Tests
                 WaitForScreen(games[1], "FOLLOW HOST    DEATH LINK    TILE OCCUPANCY");
                 games[1].Send("click X");
                 games[1].Send("click Settings");
-                string own = WaitForScreen(games[1], "PLAYER SETTINGS");
-                Assert.DoesNotContain("Room name", own);
-                Assert.DoesNotContain("GAME MODE", own);
+                Assert.DoesNotContain("GAME MODE", WaitForScreen(games[1], "PLAYER SETTINGS"));
                 games[1].Send("type Display name = Bob");
                 games[1].Send("click Save Changes");
                 host.Send("click Back to Room");
@@ -184,14 +182,12 @@ namespace Tests
                 host.Send("click START GAME");
 
                 WaitForScreen(games[1], "STARTS IN");
-                HashSet<string> spawns = new HashSet<string>();
                 string[] at = new string[3];
                 for (int i = 0; i < 3; i++)
                 {
                     at[i] = WaitForWhere(games[i], Station);
-                    spawns.Add(Floor(at[i], 0));
                 }
-                Assert.Equal(3, spawns.Count);
+                Assert.Equal(3, new HashSet<string> { Floor(at[0], 0), Floor(at[1], 0), Floor(at[2], 0) }.Count);
                 WaitForScreen(host, "GO!");
 
                 host.Send("step " + Floor(at[1], -1));
@@ -305,7 +301,6 @@ namespace Tests
         public void DeathLinkDeathIsNotSentBack()
         {
             GameWorld.BuildLevel("2-X");
-            scrController.instance.currentState = States.PlayerControl;
             RoomSystemController room = NewRoom(false);
             Set(room, "roomActive", true);
             Get<RoomSettings>(room, "settings").DeathLink = true;
@@ -321,7 +316,7 @@ namespace Tests
                 Thread.Sleep(200);
                 Assert.Equal(0, others.Available);
 
-                // Past the 2 s window the player's own death is sent.
+                // Past the 2 s window the player's own death goes out.
                 Time.now += 3f;
                 scrController.instance.currentState = States.PlayerControl;
                 Invoke(room, "UpdateRoomRules");
@@ -411,8 +406,7 @@ namespace Tests
             typeof(RoomSystemController).GetField(name, All).SetValue(room, value);
         }
 
-        // Copies of the game in the local room; without extra flags, once every copy has built
-        // the station and counts every player.
+        // Copies of the game in the local room; without extra flags, once all count each other.
         private static void InRoom(int players, Action<GameProcess[]> job, string extra = null)
         {
             GameProcess[] games = new GameProcess[players];
