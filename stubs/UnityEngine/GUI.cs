@@ -65,6 +65,18 @@ namespace UnityEngine
             }
         }
 
+        // A label placed by a rectangle also records its centre in screen pixels
+        // (from the top left), e.g. a name drawn over a planet: "Player 2 @ 960,528".
+        internal static void Label(string text, Rect position)
+        {
+            Label(text);
+            if (!string.IsNullOrEmpty(text))
+            {
+                pass[pass.Count - 1] = text + " @ " + Mathf.RoundToInt(position.x + position.width * 0.5f) + "," +
+                    Mathf.RoundToInt(position.y + position.height * 0.5f);
+            }
+        }
+
         // A button without text (a toggle row) is named by the label drawn on it.
         internal static bool Button(string text)
         {
@@ -238,12 +250,12 @@ namespace UnityEngine
 
         public static void Label(Rect position, string text)
         {
-            GuiRecorder.Label(text);
+            GuiRecorder.Label(text, position);
         }
 
         public static void Label(Rect position, string text, GUIStyle style)
         {
-            GuiRecorder.Label(text);
+            GuiRecorder.Label(text, position);
         }
 
         public static void Box(Rect position, string text)
