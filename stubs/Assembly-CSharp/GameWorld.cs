@@ -257,7 +257,7 @@ internal static class GameWorld
         GameObject tailObject = new GameObject("Tail");
         tailObject.transform.SetParent(rendererObject.transform, false);
         renderer.tail = tailObject.AddComponent<ParticleSystem>();
-        tailObject.AddComponent<ParticleSystemRenderer>().sharedMaterial = tailMaterial;
+        tailObject.GetComponent<ParticleSystemRenderer>().sharedMaterial = tailMaterial;
         renderer.SetPlanetColor(color);
         renderer.SetTailColor(color);
         renderer.tail.Play();
