@@ -44,15 +44,14 @@ namespace Tests
                 // All three stand on the station's spawn.
                 Assert.Equal(at1[2], at2[2]);
                 Assert.Equal(at1[2], at3[2]);
-                string screen = one.Screen();
-                Assert.Equal(NameSpot(at2, at1), Spot(screen, "Player 2"));
-                Assert.Equal(NameSpot(at3, at1), Spot(screen, "Player 3"));
+                Assert.Equal(NameSpot(at2, at1), Spot(one, "Player 2"));
+                Assert.Equal(NameSpot(at3, at1), Spot(one, "Player 3"));
 
                 // One step along the station: the camera follows, so the others' names shift.
                 one.Send(FormattableString.Invariant($"step {at1[2] + 1f} {at1[3]}"));
                 one.Send("wait 0.5");
                 at1 = Where(one);
-                Assert.Equal(NameSpot(at2, at1), Spot(one.Screen(), "Player 2"));
+                Assert.Equal(NameSpot(at2, at1), Spot(one, "Player 2"));
                 foreach (GameProcess game in games)
                 {
                     game.Quit();
@@ -73,7 +72,7 @@ namespace Tests
                 two.Send("wait 0.3");
                 float[] at2 = Where(two);
                 Assert.Equal(at1[2] + 3.5f, at2[0]);
-                Assert.Equal(NameSpot(at2, at1), Spot(one.Screen(), "Player 2"));
+                Assert.Equal(NameSpot(at2, at1), Spot(one, "Player 2"));
                 one.Quit();
                 two.Quit();
             }
@@ -94,7 +93,7 @@ namespace Tests
                 // The list stands left of the portal: 18 pixels, then its 160-pixel column.
                 string portal = ScreenSpot(left[0], left[1], at1[2], at1[3]);
                 int x = int.Parse(portal.Split(',')[0]) - 98;
-                Assert.Equal(x + "," + portal.Split(',')[1], Spot(one.Screen(), "Player 2"));
+                Assert.Equal(x + "," + portal.Split(',')[1], Spot(one, "Player 2"));
 
                 // Both in the level: the ghost and its name are back over the planets (the
                 // stand-in level's camera stays at the origin).
@@ -102,7 +101,7 @@ namespace Tests
                 one.WaitFor("World state changed: scene=scnGame");
                 one.Send("wait 1");
                 float[] there = Where(two);
-                Assert.Equal(NameSpot(there, new float[] { 0f, 0f, 0f, 0f }), Spot(one.Screen(), "Player 2"));
+                Assert.Equal(NameSpot(there, new float[] { 0f, 0f, 0f, 0f }), Spot(one, "Player 2"));
                 one.Quit();
                 two.Quit();
             }
@@ -116,10 +115,10 @@ namespace Tests
                 using (GameProcess two = Room("--ast-room-local-join"))
                 {
                     Ready(one, two);
-                    Assert.NotNull(Spot(one.Screen(), "Player 2"));
+                    Assert.NotNull(Spot(one, "Player 2"));
                 }
                 DateTime ended = DateTime.UtcNow;
-                while (Spot(one.Screen(), "Player 2") != null)
+                while (Spot(one, "Player 2") != null)
                 {
                     Assert.True(DateTime.UtcNow - ended < TimeSpan.FromSeconds(11), "Player 2 is still shown.");
                     Thread.Sleep(250);
@@ -147,16 +146,15 @@ namespace Tests
                 two.Send("wait 0.5");
                 float[] at2 = Where(two);
                 one.Send("wait 0.5");
-                string screen = one.Screen();
-                Assert.NotNull(Spot(screen, "Player 1"));
+                Assert.NotNull(Spot(one, "Player 1"));
                 // The name stands 0.7 above the pair; the hub's camera stays at the origin.
-                Assert.Equal(ScreenSpot(at2[0], at2[1] + 0.7f, 0f, 0f), Spot(screen, "Player 2"));
+                Assert.Equal(ScreenSpot(at2[0], at2[1] + 0.7f, 0f, 0f), Spot(one, "Player 2"));
 
                 one.Send("key F9");
                 one.WaitFor("Local two-instance link stopped.");
                 two.Send("wait 0.5");
-                Assert.Null(Spot(one.Screen(), "Player 2"));
-                Assert.Null(Spot(two.Screen(), "Player 1"));
+                Assert.Null(Spot(one, "Player 2"));
+                Assert.Null(Spot(two, "Player 1"));
                 one.Quit();
                 two.Quit();
             }
@@ -283,17 +281,13 @@ namespace Tests
             return Mathf.RoundToInt(960f + (x - cameraX) * 108f) + "," + Mathf.RoundToInt(540f - (y - cameraY) * 108f);
         }
 
-        // Where the last screen drew a label ("x,y"), or null.
-        private static string Spot(string screen, string label)
+        // Where the copy's last frame drew a label ("x,y"), or null.
+        private static string Spot(GameProcess game, string label)
         {
-            foreach (string line in screen.Split('\n'))
-            {
-                if (line.Trim().StartsWith(label + " @ ", StringComparison.Ordinal))
-                {
-                    return line.Trim().Substring(label.Length + 3);
-                }
-            }
-            return null;
+            game.Send("where " + label);
+            string line = game.WaitFor("[ADOFAI] " + label + " ");
+            int at = line.IndexOf(" @ ", StringComparison.Ordinal);
+            return at < 0 ? null : line.Substring(at + 3).Split(' ')[0];
         }
 
         // A member (Player 2) of a local room, reading what the host (Player 1) sends.

@@ -23,6 +23,7 @@ internal static class Program
     private static float resumeAt;
     private static bool quitting;
     private static bool showScreen;
+    private static string showSpots;
 
     private static int Main(string[] args)
     {
@@ -55,6 +56,10 @@ internal static class Program
             if (showScreen)
             {
                 PrintScreen();
+            }
+            if (showSpots != null)
+            {
+                PrintSpots();
             }
             if (GuiRecorder.Pending)
             {
@@ -201,6 +206,12 @@ internal static class Program
                 showScreen = true;
                 break;
             case "where":
+                if (rest.Length > 0)
+                {
+                    // Where that text was drawn, printed after this frame as the screen is.
+                    showSpots = rest;
+                    break;
+                }
                 Console.WriteLine("[ADOFAI] scene=" + SceneManager.GetActiveScene().name + " state=" + controller.currentState +
                     " floor=" + (controller.currFloor != null ? controller.currFloor.name : "none") +
                     " red=" + controller.planetRed.transform.position + " blue=" + controller.planetBlue.transform.position);
@@ -235,6 +246,21 @@ internal static class Program
             Console.WriteLine("  " + GuiRecorder.lastPass[i]);
         }
         Console.WriteLine("[ADOFAI] End of screen.");
+    }
+
+    private static void PrintSpots()
+    {
+        string found = "";
+        for (int i = 0; i < GuiRecorder.lastSpots.Count; i++)
+        {
+            if (GuiRecorder.lastSpots[i].Key == showSpots)
+            {
+                Vector2 spot = GuiRecorder.lastSpots[i].Value;
+                found += " " + Mathf.RoundToInt(spot.x) + "," + Mathf.RoundToInt(spot.y);
+            }
+        }
+        Console.WriteLine("[ADOFAI] " + showSpots + (found.Length > 0 ? " @" + found : " is not on the screen."));
+        showSpots = null;
     }
 
     // A floor of the active scene, by name or by "x y" position.

@@ -15,7 +15,9 @@ namespace UnityEngine
     internal static class GuiRecorder
     {
         internal static List<string> lastPass = new List<string>();
+        internal static List<KeyValuePair<string, Vector2>> lastSpots = new List<KeyValuePair<string, Vector2>>();
         private static List<string> pass = new List<string>();
+        private static List<KeyValuePair<string, Vector2>> spots = new List<KeyValuePair<string, Vector2>>();
         private static string lastLabel = "";
         private static string clickName;
         private static int clickOccurrence;
@@ -26,6 +28,7 @@ namespace UnityEngine
         internal static void BeginPass()
         {
             pass = new List<string>();
+            spots = new List<KeyValuePair<string, Vector2>>();
             lastLabel = "";
             clickSeen = 0;
         }
@@ -33,6 +36,7 @@ namespace UnityEngine
         internal static void EndPass()
         {
             lastPass = pass;
+            lastSpots = spots;
         }
 
         // Queues a click for the next pass; false when that pass drew no such control.
@@ -65,15 +69,15 @@ namespace UnityEngine
             }
         }
 
-        // A label placed by a rectangle also records its centre in screen pixels
-        // (from the top left), e.g. a name drawn over a planet: "Player 2 @ 960,528".
+        // A label placed by a rectangle also records where: its centre in screen pixels
+        // from the top left, e.g. a name drawn over a planet.
         internal static void Label(string text, Rect position)
         {
             Label(text);
             if (!string.IsNullOrEmpty(text))
             {
-                pass[pass.Count - 1] = text + " @ " + Mathf.RoundToInt(position.x + position.width * 0.5f) + "," +
-                    Mathf.RoundToInt(position.y + position.height * 0.5f);
+                Vector2 centre = new Vector2(position.x + position.width * 0.5f, position.y + position.height * 0.5f);
+                spots.Add(new KeyValuePair<string, Vector2>(text, centre));
             }
         }
 
