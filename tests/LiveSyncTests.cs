@@ -95,8 +95,8 @@ namespace Tests
                 int x = int.Parse(portal.Split(',')[0]) - 98;
                 Assert.Equal(x + "," + portal.Split(',')[1], Spot(one, "Player 2"));
 
-                // Both in the level: the ghost and its name are back over the planets (the
-                // stand-in level's camera stays at the origin).
+                // Both in the level: the name is back over the planets (the stand-in
+                // level's camera stays at the origin).
                 one.Send("enter 2-X");
                 one.WaitFor("World state changed: scene=scnGame");
                 one.Send("wait 1");
