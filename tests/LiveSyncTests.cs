@@ -18,6 +18,8 @@ namespace Tests
     public sealed class LiveSyncTests
     {
         private const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;
+        private const uint Magic = 0x52545341;
+        private static readonly Type Controller = typeof(RoomSystemController);
 
         [Fact]
         public void LocalRoomFormsStreamsAndTheCameraFollowsOnTheStation()
@@ -61,7 +63,7 @@ namespace Tests
         }
 
         [Fact]
-        public void TheGhostsNameFollowsAPeersMove()
+        public void TheGhostAndNameFollowAPeersMove()
         {
             using (GameProcess one = Room("--ast-room-local-host"))
             using (GameProcess two = Room("--ast-room-local-join"))
@@ -72,6 +74,7 @@ namespace Tests
                 two.Send("wait 0.3");
                 float[] at2 = Where(two);
                 Assert.Equal(at1[2] + 3.5f, at2[0]);
+                Assert.Equal(Red(at2), Ghost(one));
                 Assert.Equal(NameSpot(at2, at1), Spot(one, "Player 2"));
                 one.Quit();
                 two.Quit();
@@ -94,14 +97,17 @@ namespace Tests
                 string portal = ScreenSpot(left[0], left[1], at1[2], at1[3]);
                 int x = int.Parse(portal.Split(',')[0]) - 98;
                 Assert.Equal(x + "," + portal.Split(',')[1], Spot(one, "Player 2"));
+                Assert.Null(Ghost(one));
 
-                // Both in the level: the name is back over the planets (the stand-in
+                // Both in the level: the ghost is back, its name over it (the stand-in
                 // level's camera stays at the origin).
                 one.Send("enter 2-X");
                 one.WaitFor("World state changed: scene=scnGame");
-                one.Send("wait 1");
+                // A scene change drops the others' appearance until their 2 s heartbeat.
+                one.Send("wait 2.5");
                 float[] there = Where(two);
-                Assert.Equal(NameSpot(there, new float[] { 0f, 0f, 0f, 0f }), Spot(one, "Player 2"));
+                Assert.Equal(Red(there), Ghost(one));
+                Assert.Equal(NameSpot(there, new float[4]), Spot(one, "Player 2"));
                 one.Quit();
                 two.Quit();
             }
@@ -124,6 +130,7 @@ namespace Tests
                     Thread.Sleep(250);
                 }
                 Assert.True(DateTime.UtcNow - ended > TimeSpan.FromSeconds(7), "Player 2 was hidden before the timeout.");
+                Assert.Null(Ghost(one));
                 one.Quit();
             }
         }
@@ -149,12 +156,14 @@ namespace Tests
                 Assert.NotNull(Spot(one, "Player 1"));
                 // The name stands 0.7 above the pair; the hub's camera stays at the origin.
                 Assert.Equal(ScreenSpot(at2[0], at2[1] + 0.7f, 0f, 0f), Spot(one, "Player 2"));
+                Assert.Equal(Red(at2), Ghost(one));
 
                 one.Send("key F9");
                 one.WaitFor("Local two-instance link stopped.");
                 two.Send("wait 0.5");
                 Assert.Null(Spot(one, "Player 2"));
                 Assert.Null(Spot(two, "Player 1"));
+                Assert.Null(Ghost(two));
                 one.Quit();
                 two.Quit();
             }
@@ -164,10 +173,10 @@ namespace Tests
         public void PacketsOfAnotherMagicOrProtocolVersionAreIgnored()
         {
             RoomSystemController room = NewRoom();
-            Deliver(room, StatePacket(0x52545342, 12, 1, 1f, 0));
-            Deliver(room, StatePacket(0x52545341, 11, 2, 1f, 0));
+            Deliver(room, StatePacket(1, 1f, 0, Magic + 1));
+            Deliver(room, StatePacket(2, 1f, 0, Magic, 11));
             Assert.Empty(Peers(room));
-            Deliver(room, StatePacket(0x52545341, 12, 3, 1f, 0));
+            Deliver(room, StatePacket(3, 1f));
             Assert.True(Peers(room)[1].Snapshot.Valid);
 
             // The older link checks its own magic and version the same way.
@@ -188,11 +197,11 @@ namespace Tests
         public void AnOlderStateSequenceIsIgnored()
         {
             RoomSystemController room = NewRoom();
-            Deliver(room, StatePacket(0x52545341, 12, 5, 1f, 0));
-            Deliver(room, StatePacket(0x52545341, 12, 4, 2f, 0));
-            Deliver(room, StatePacket(0x52545341, 12, 5, 3f, 0));
+            Deliver(room, StatePacket(5, 1f));
+            Deliver(room, StatePacket(4, 2f));
+            Deliver(room, StatePacket(5, 3f));
             Assert.Equal(1f, Peers(room)[1].Snapshot.Red.Position.x);
-            Deliver(room, StatePacket(0x52545341, 12, 6, 4f, 0));
+            Deliver(room, StatePacket(6, 4f));
             Assert.Equal(4f, Peers(room)[1].Snapshot.Red.Position.x);
             UnityEngine.Object.Destroy(room.gameObject);
         }
@@ -201,9 +210,9 @@ namespace Tests
         public void APoseListOverItsMaximumIsRefused()
         {
             RoomSystemController room = NewRoom();
-            Deliver(room, StatePacket(0x52545341, 12, 1, 1f, 48));
+            Deliver(room, StatePacket(1, 1f, 48));
             Assert.Equal(48, Peers(room)[1].Snapshot.Red.SpritePoses.Length);
-            Deliver(room, StatePacket(0x52545341, 12, 2, 2f, 49));
+            Deliver(room, StatePacket(2, 2f, 49));
             Assert.Equal(1f, Peers(room)[1].Snapshot.Red.Position.x);
             UnityEngine.Object.Destroy(room.gameObject);
         }
@@ -223,9 +232,9 @@ namespace Tests
             Eventually(one, "Hz from Player 2.");
         }
 
-        private static void Eventually(GameProcess game, string text, double seconds = 20)
+        private static void Eventually(GameProcess game, string text)
         {
-            DateTime until = DateTime.UtcNow.AddSeconds(seconds);
+            DateTime until = DateTime.UtcNow.AddSeconds(20);
             while (!game.Log.Contains(text))
             {
                 Assert.True(DateTime.UtcNow < until, "No \"" + text + "\" in the log:\n" + game.Log);
@@ -284,34 +293,54 @@ namespace Tests
         // Where the copy's last frame drew a label ("x,y"), or null.
         private static string Spot(GameProcess game, string label)
         {
-            game.Send("where " + label);
-            string line = game.WaitFor("[ADOFAI] " + label + " ");
-            int at = line.IndexOf(" @ ", StringComparison.Ordinal);
-            return at < 0 ? null : line.Substring(at + 3).Split(' ')[0];
+            string found = Locate(game, label, " @ ");
+            return found != null ? found.Split(' ')[0] : null;
+        }
+
+        // Where the copy's (first) ghost fire planet stands, "(x, y, z)", or null.
+        private static string Ghost(GameProcess game)
+        {
+            string found = Locate(game, "Remote Fire", " at ");
+            return found != null ? found.Substring(0, found.IndexOf(')') + 1) : null;
+        }
+
+        // What `where <text>` answers after the marker, or null.
+        private static string Locate(GameProcess game, string text, string marker)
+        {
+            game.Send("where " + text);
+            string line = game.WaitFor("[ADOFAI] " + text + " ");
+            int at = line.IndexOf(marker, StringComparison.Ordinal);
+            return at < 0 ? null : line.Substring(at + marker.Length);
+        }
+
+        // The chosen (red) planet's position as `where` prints it.
+        private static string Red(float[] at)
+        {
+            return new Vector3(at[2], at[3], 0f).ToString();
         }
 
         // A member (Player 2) of a local room, reading what the host (Player 1) sends.
         private static RoomSystemController NewRoom()
         {
             RoomSystemController room = new GameObject("Room under test").AddComponent<RoomSystemController>();
-            typeof(RoomSystemController).GetField("logger", Private).SetValue(room, new UnityModManager.ModEntry("RealtimeHub").Logger);
-            typeof(RoomSystemController).GetField("isLocalRoom", Private).SetValue(room, true);
-            typeof(RoomSystemController).GetField("localRole", Private).SetValue(room, LocalLinkRole.Player2);
+            Controller.GetField("logger", Private).SetValue(room, new UnityModManager.ModEntry("RealtimeHub").Logger);
+            Controller.GetField("isLocalRoom", Private).SetValue(room, true);
+            Controller.GetField("localRole", Private).SetValue(room, LocalLinkRole.Player2);
             return room;
         }
 
         private static void Deliver(RoomSystemController room, byte[] packet)
         {
-            typeof(RoomSystemController).GetMethod("ProcessPacket", Private).Invoke(room, new object[] { packet, packet.Length, 1UL, false });
+            Controller.GetMethod("ProcessPacket", Private).Invoke(room, new object[] { packet, packet.Length, 1UL, false });
         }
 
         private static Dictionary<ulong, RoomPeer> Peers(RoomSystemController room)
         {
-            return (Dictionary<ulong, RoomPeer>)typeof(RoomSystemController).GetField("peers", Private).GetValue(room);
+            return (Dictionary<ulong, RoomPeer>)Controller.GetField("peers", Private).GetValue(room);
         }
 
         // A state packet from Player 1: both planets at x, each with that many sprite poses.
-        private static byte[] StatePacket(uint magic, byte version, uint sequence, float x, int poses)
+        private static byte[] StatePacket(uint sequence, float x, int poses = 0, uint magic = Magic, byte version = 12)
         {
             MemoryStream stream = new MemoryStream();
             BinaryWriter writer = new BinaryWriter(stream);

@@ -208,7 +208,7 @@ internal static class Program
             case "where":
                 if (rest.Length > 0)
                 {
-                    // Where that text was drawn, printed after this frame as the screen is.
+                    // Printed after this frame, as the screen is.
                     showSpots = rest;
                     break;
                 }
@@ -248,6 +248,7 @@ internal static class Program
         Console.WriteLine("[ADOFAI] End of screen.");
     }
 
+    // Where that text was drawn on the screen, and where active objects of that name stand.
     private static void PrintSpots()
     {
         string found = "";
@@ -256,10 +257,18 @@ internal static class Program
             if (GuiRecorder.lastSpots[i].Key == showSpots)
             {
                 Vector2 spot = GuiRecorder.lastSpots[i].Value;
-                found += " " + Mathf.RoundToInt(spot.x) + "," + Mathf.RoundToInt(spot.y);
+                found += " @ " + Mathf.RoundToInt(spot.x) + "," + Mathf.RoundToInt(spot.y);
             }
         }
-        Console.WriteLine("[ADOFAI] " + showSpots + (found.Length > 0 ? " @" + found : " is not on the screen."));
+        GameObject[] objects = Resources.FindObjectsOfTypeAll<GameObject>();
+        for (int i = 0; i < objects.Length; i++)
+        {
+            if (objects[i].name == showSpots && objects[i].activeInHierarchy)
+            {
+                found += " at " + objects[i].transform.position;
+            }
+        }
+        Console.WriteLine("[ADOFAI] " + showSpots + (found.Length > 0 ? found : " is nowhere to be seen."));
         showSpots = null;
     }
 
