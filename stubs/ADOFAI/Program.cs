@@ -23,6 +23,7 @@ internal static class Program
     private static float resumeAt;
     private static bool quitting;
     private static bool showScreen;
+    private static string showSpots;
 
     private static int Main(string[] args)
     {
@@ -55,6 +56,10 @@ internal static class Program
             if (showScreen)
             {
                 PrintScreen();
+            }
+            if (showSpots != null)
+            {
+                PrintSpots();
             }
             if (GuiRecorder.Pending)
             {
@@ -201,6 +206,12 @@ internal static class Program
                 showScreen = true;
                 break;
             case "where":
+                if (rest.Length > 0)
+                {
+                    // Printed after this frame, as the screen is.
+                    showSpots = rest;
+                    break;
+                }
                 Console.WriteLine("[ADOFAI] scene=" + SceneManager.GetActiveScene().name + " state=" + controller.currentState +
                     " floor=" + (controller.currFloor != null ? controller.currFloor.name : "none") +
                     " red=" + controller.planetRed.transform.position + " blue=" + controller.planetBlue.transform.position);
@@ -235,6 +246,30 @@ internal static class Program
             Console.WriteLine("  " + GuiRecorder.lastPass[i]);
         }
         Console.WriteLine("[ADOFAI] End of screen.");
+    }
+
+    // Where that text was drawn on the screen, and where active objects of that name stand.
+    private static void PrintSpots()
+    {
+        string found = "";
+        for (int i = 0; i < GuiRecorder.lastSpots.Count; i++)
+        {
+            if (GuiRecorder.lastSpots[i].Key == showSpots)
+            {
+                Vector2 spot = GuiRecorder.lastSpots[i].Value;
+                found += " @ " + Mathf.RoundToInt(spot.x) + "," + Mathf.RoundToInt(spot.y);
+            }
+        }
+        GameObject[] objects = Resources.FindObjectsOfTypeAll<GameObject>();
+        for (int i = 0; i < objects.Length; i++)
+        {
+            if (objects[i].name == showSpots && objects[i].activeInHierarchy)
+            {
+                found += " at " + objects[i].transform.position;
+            }
+        }
+        Console.WriteLine("[ADOFAI] " + showSpots + (found.Length > 0 ? found : " is nowhere to be seen."));
+        showSpots = null;
     }
 
     // A floor of the active scene, by name or by "x y" position.

@@ -15,7 +15,9 @@ namespace UnityEngine
     internal static class GuiRecorder
     {
         internal static List<string> lastPass = new List<string>();
+        internal static List<KeyValuePair<string, Vector2>> lastSpots = new List<KeyValuePair<string, Vector2>>();
         private static List<string> pass = new List<string>();
+        private static List<KeyValuePair<string, Vector2>> spots = new List<KeyValuePair<string, Vector2>>();
         private static string lastLabel = "";
         private static string clickName;
         private static int clickOccurrence;
@@ -26,6 +28,7 @@ namespace UnityEngine
         internal static void BeginPass()
         {
             pass = new List<string>();
+            spots = new List<KeyValuePair<string, Vector2>>();
             lastLabel = "";
             clickSeen = 0;
         }
@@ -33,6 +36,7 @@ namespace UnityEngine
         internal static void EndPass()
         {
             lastPass = pass;
+            lastSpots = spots;
         }
 
         // Queues a click for the next pass; false when that pass drew no such control.
@@ -62,6 +66,18 @@ namespace UnityEngine
             {
                 pass.Add(text);
                 lastLabel = text;
+            }
+        }
+
+        // A label placed by a rectangle also records where: its centre in screen pixels
+        // from the top left, e.g. a name drawn over a planet.
+        internal static void Label(string text, Rect position)
+        {
+            Label(text);
+            if (!string.IsNullOrEmpty(text))
+            {
+                Vector2 centre = new Vector2(position.x + position.width * 0.5f, position.y + position.height * 0.5f);
+                spots.Add(new KeyValuePair<string, Vector2>(text, centre));
             }
         }
 
@@ -238,12 +254,12 @@ namespace UnityEngine
 
         public static void Label(Rect position, string text)
         {
-            GuiRecorder.Label(text);
+            GuiRecorder.Label(text, position);
         }
 
         public static void Label(Rect position, string text, GUIStyle style)
         {
-            GuiRecorder.Label(text);
+            GuiRecorder.Label(text, position);
         }
 
         public static void Box(Rect position, string text)
