@@ -10,7 +10,6 @@ namespace UnityEngine
     public enum KeyCode
     {
         None,
-        Escape,
         Return,
         F9,
         F10

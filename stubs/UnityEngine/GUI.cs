@@ -132,10 +132,10 @@ namespace UnityEngine
 
     public class RectOffset
     {
-        public int left;
-        public int right;
-        public int top;
-        public int bottom;
+        internal int left;
+        internal int right;
+        internal int top;
+        internal int bottom;
 
         public RectOffset(int left, int right, int top, int bottom)
         {
@@ -150,7 +150,7 @@ namespace UnityEngine
     {
         private static GUIStyle noStyle;
 
-        public GUIStyle()
+        internal GUIStyle()
         {
         }
 
@@ -203,9 +203,9 @@ namespace UnityEngine
 
     public class GUIContent
     {
-        public string text;
+        internal string text;
 
-        public GUIContent()
+        internal GUIContent()
         {
             text = "";
         }

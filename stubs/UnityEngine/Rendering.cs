@@ -253,8 +253,8 @@ namespace UnityEngine
 
     public struct GradientColorKey
     {
-        public Color color;
-        public float time;
+        internal Color color;
+        internal float time;
 
         public GradientColorKey(Color color, float time)
         {
@@ -265,8 +265,8 @@ namespace UnityEngine
 
     public struct GradientAlphaKey
     {
-        public float alpha;
-        public float time;
+        internal float alpha;
+        internal float time;
 
         public GradientAlphaKey(float alpha, float time)
         {
