@@ -72,7 +72,7 @@ namespace Tests
         }
 
         [Fact]
-        public void JoinChecksThePasswordAndEnterOpensTheMainLobby()
+        public async Task JoinChecksThePasswordAndEnterOpensTheMainLobby()
         {
             Lobby lobby = OtherUsersRoom(new RoomSettings { Name = "Locked Room", PasswordHash = OpenSesameHash });
             OtherUsersRoom(new RoomSettings { IsPublicLobby = true });
@@ -81,6 +81,14 @@ namespace Tests
             Assert.Contains("That room password is incorrect.", Click("JOIN"));
             Assert.Equal(1, lobby.MemberCount);
             Assert.Contains("MAIN LOBBY\nLobby\nSTANDARD\n2/100 PLAYERS", Click("ENTER"));
+            Click("LEAVE ROOM");
+
+            // After the main lobby, CREATE ROOM still makes a party room from the form.
+            Click("CREATE ROOM");
+            TypeInto("Room name", "Alice Room");
+            Assert.Contains("PARTY ROOM\nAlice Room\nSTANDARD", Click("CREATE ROOM", 2));
+            Lobby created = (await SteamMatchmaking.LobbyList.WithKeyValue("ast_name", "Alice Room").RequestAsync())[0];
+            Assert.Equal("0", created.GetData("ast_lobby"));
             Click("LEAVE ROOM");
 
             TypeInto("PASSWORD", "open sesame");

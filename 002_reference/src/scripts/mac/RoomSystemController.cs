@@ -539,6 +539,7 @@ namespace RealtimeHub
             ReadDraftNumericFields();
             currentRoomPassword = draftPassword ?? "";
             draftSettings.PasswordHash = HashPassword(draftPassword);
+            draftSettings.IsPublicLobby = false;
             draftSettings.Normalize();
             roomError = "";
             status = "Creating room...";
