@@ -9,6 +9,7 @@ using RealtimeHub;
 using UnityEngine;
 using UnityModManagerNet;
 using Xunit;
+using static Tests.RoomAccess;
 
 namespace Tests
 {
@@ -17,9 +18,7 @@ namespace Tests
     [Collection("Game")]
     public sealed class LiveSyncTests
     {
-        private const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;
         private const uint Magic = 0x52545341;
-        private static readonly Type Controller = typeof(RoomSystemController);
 
         [Fact]
         public void LocalRoomFormsStreamsAndTheCameraFollowsOnTheStation()
@@ -182,7 +181,7 @@ namespace Tests
             // The older link checks its own magic and version the same way.
             RealtimeHubClient client = new GameObject("Link under test").AddComponent<RealtimeHubClient>();
             client.Initialize(new UnityModManager.ModEntry("RealtimeHub").Logger);
-            MethodInfo parse = typeof(RealtimeHubClient).GetMethod("ParsePacket", Private);
+            MethodInfo parse = typeof(RealtimeHubClient).GetMethod("ParsePacket", BindingFlags.Instance | BindingFlags.NonPublic);
             byte[] hello = { 0x52, 0x48, 0x55, 0x42, 7, 1, 1, 0, 0, 0 };
             parse.Invoke(client, new object[] { hello, hello.Length, 2UL });
             Assert.False(client.Connected);
@@ -323,20 +322,15 @@ namespace Tests
         private static RoomSystemController NewRoom()
         {
             RoomSystemController room = new GameObject("Room under test").AddComponent<RoomSystemController>();
-            Controller.GetField("logger", Private).SetValue(room, new UnityModManager.ModEntry("RealtimeHub").Logger);
-            Controller.GetField("isLocalRoom", Private).SetValue(room, true);
-            Controller.GetField("localRole", Private).SetValue(room, LocalLinkRole.Player2);
+            Set(room, "logger", new UnityModManager.ModEntry("RealtimeHub").Logger);
+            Set(room, "isLocalRoom", true);
+            Set(room, "localRole", LocalLinkRole.Player2);
             return room;
         }
 
         private static void Deliver(RoomSystemController room, byte[] packet)
         {
-            Controller.GetMethod("ProcessPacket", Private).Invoke(room, new object[] { packet, packet.Length, 1UL, false });
-        }
-
-        private static Dictionary<ulong, RoomPeer> Peers(RoomSystemController room)
-        {
-            return (Dictionary<ulong, RoomPeer>)Controller.GetField("peers", Private).GetValue(room);
+            Invoke(room, "ProcessPacket", packet, packet.Length, 1UL, false);
         }
 
         // A state packet from Player 1: both planets at x, each with that many sprite poses.

@@ -3,13 +3,13 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading;
 using RealtimeHub;
 using UnityEngine;
 using UnityModManagerNet;
 using Xunit;
+using static Tests.RoomAccess;
 
 namespace Tests
 {
@@ -19,7 +19,6 @@ namespace Tests
     {
         private const string SettingsTile = "AdofaiSeeTogether_Floor_14_1";
         private const string Station = "floor=AdofaiSeeTogether_Floor_";
-        private const BindingFlags All = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
         private static readonly string[] Flags = { "--ast-room-local-host", "--ast-room-local-join", "--ast-room-local-join3" };
 
         [Fact]
@@ -379,31 +378,10 @@ namespace Tests
             peer.Snapshot.Red.Position = peer.Snapshot.Blue.Position = new Vector3(x, 0f, 0f);
         }
 
-        private static Dictionary<ulong, RoomPeer> Peers(RoomSystemController room)
-        {
-            return Get<Dictionary<ulong, RoomPeer>>(room, "peers");
-        }
-
         private static bool[] Roles(RoomSystemController room)
         {
             Dictionary<ulong, bool> roles = Get<Dictionary<ulong, bool>>(room, "tagAssignments");
             return new[] { roles[1UL], roles[2UL], roles[3UL] };
-        }
-
-        private static object Invoke(RoomSystemController room, string name, params object[] arguments)
-        {
-            MethodInfo method = typeof(RoomSystemController).GetMethod(name, All);
-            return method.Invoke(room, arguments);
-        }
-
-        private static T Get<T>(RoomSystemController room, string name)
-        {
-            return (T)typeof(RoomSystemController).GetField(name, All).GetValue(room);
-        }
-
-        private static void Set(RoomSystemController room, string name, object value)
-        {
-            typeof(RoomSystemController).GetField(name, All).SetValue(room, value);
         }
 
         // Copies of the game in the local room; without extra flags, once all count each other.

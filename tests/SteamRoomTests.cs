@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 using System.Threading.Tasks;
 using RealtimeHub;
 using Steamworks;
@@ -8,6 +7,7 @@ using Steamworks.Data;
 using UnityEngine;
 using UnityModManagerNet;
 using Xunit;
+using static Tests.RoomAccess;
 
 namespace Tests
 {
@@ -219,17 +219,12 @@ namespace Tests
 
         private static string Hash(string password)
         {
-            return (string)Private("HashPassword", password);
+            return (string)Invoke(null, "HashPassword", password);
         }
 
         private static bool SlowEquals(string left, string right)
         {
-            return (bool)Private("SlowEquals", left, right);
-        }
-
-        private static object Private(string name, params object[] arguments)
-        {
-            return typeof(RoomSystemController).GetMethod(name, BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, arguments);
+            return (bool)Invoke(null, "SlowEquals", left, right);
         }
 
         // A room another Steam user made, advertised by the mod's own RoomSettings; key and value change it first.
