@@ -216,6 +216,36 @@ namespace Tests
             UnityEngine.Object.Destroy(room.gameObject);
         }
 
+        // A scene change destroys what the ghost's layers were resolved from; a later
+        // object of the same name takes the destroyed one's place.
+        [Fact]
+        public void ResolversReplaceADestroyedTemplateWithALaterOne()
+        {
+            Texture2D texture = new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = "Glow Texture" };
+            Rect rect = new Rect(0f, 0f, 4f, 4f);
+            Vector2 pivot = new Vector2(0.5f, 0.5f);
+            Func<UnityEngine.Object>[] resolve = {
+                () => MaterialResolver.Resolve("Glow Material (Instance)"),
+                () => SpriteResolver.Resolve("Glow Sprite", "Glow Texture", rect, new Vector2(2f, 2f)),
+                () => ParticleTemplateResolver.Resolve("Glow Particles", "") };
+            for (int round = 0; round < 2; round++)
+            {
+                UnityEngine.Object[] made = {
+                    new Material((Shader)null) { name = "Glow Material" },
+                    Sprite.Create(texture, rect, pivot, 100f),
+                    new GameObject("Glow Particles").AddComponent<ParticleSystem>().gameObject };
+                made[1].name = "Glow Sprite";
+                for (int i = 0; i < 3; i++)
+                {
+                    Time.now += 1f;
+                    UnityEngine.Object found = resolve[i]();
+                    Assert.Same(made[i], i < 2 ? found : ((ParticleSystem)found).gameObject);
+                    UnityEngine.Object.Destroy(made[i]);
+                }
+            }
+            UnityEngine.Object.Destroy(texture);
+        }
+
         private static GameProcess Room(string flag)
         {
             GameProcess game = new GameProcess(GameProcess.NewPrefsFile(), flag);

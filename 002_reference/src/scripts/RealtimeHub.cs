@@ -31,8 +31,9 @@ internal static class ParticleTemplateResolver {
                 ? renderer.sharedMaterial.name ?? ""
                 : "";
             string key = MakeKey(system.gameObject.name, materialName);
-            if (!Cache.ContainsKey(key)) {
-                Cache.Add(key, system);
+            ParticleSystem cached;
+            if (!Cache.TryGetValue(key, out cached) || cached == null) {
+                Cache[key] = system;
             }
         }
     }

@@ -35,8 +35,9 @@ namespace RealtimeHub
                 if (material == null)
                     continue;
                 string key = Normalize(material.name);
-                if (!string.IsNullOrEmpty(key) && !Cache.ContainsKey(key))
-                    Cache.Add(key, material);
+                Material cached;
+                if (!string.IsNullOrEmpty(key) && (!Cache.TryGetValue(key, out cached) || cached == null))
+                    Cache[key] = material;
             }
         }
 

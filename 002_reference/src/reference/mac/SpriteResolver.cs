@@ -34,8 +34,9 @@ namespace RealtimeHub
                 string spriteName = sprite.name ?? "";
                 string textureName = sprite.texture != null ? (sprite.texture.name ?? "") : "";
                 string key = MakeKey(spriteName, textureName, sprite.rect, sprite.pivot);
-                if (!Cache.ContainsKey(key))
-                    Cache.Add(key, sprite);
+                Sprite cached;
+                if (!Cache.TryGetValue(key, out cached) || cached == null)
+                    Cache[key] = sprite;
             }
         }
 
