@@ -91,11 +91,11 @@ public class InstallerTests : IDisposable
         var output = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd('/'));
         var configuration = output.Parent.Name;
         var repo = output;
-        while (!Directory.Exists(Path.Combine(repo.FullName, "001_Installer")))
+        while (!Directory.Exists(Path.Combine(repo.FullName, "Installer")))
         {
             repo = repo.Parent;
         }
-        return Path.Combine(repo.FullName, "001_Installer", "src", "Installer", "bin", configuration, "net48",
+        return Path.Combine(repo.FullName, "Installer", "bin", configuration, "net48",
             "AdofaiSeeTogetherInstaller.exe");
     }
 
