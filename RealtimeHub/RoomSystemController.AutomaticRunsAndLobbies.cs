@@ -124,8 +124,8 @@ namespace RealtimeHub
                 LogAutomaticPlanetGeometry("red", scrController.instance.planetRed);
                 LogAutomaticPlanetGeometry("blue", scrController.instance.planetBlue);
             }
-            string localRole = LocalRoleSlug();
-            string tempFile = Path.Combine(Path.GetTempPath(), "adofai-see-together-room-motion-" + localRole + "-" + (automaticMotionEvidenceCount + 1) + ".png");
+            string roleSlug = LocalRoleSlug();
+            string tempFile = Path.Combine(Path.GetTempPath(), "adofai-see-together-room-motion-" + roleSlug + "-" + (automaticMotionEvidenceCount + 1) + ".png");
             ScreenCapture.CaptureScreenshot(tempFile);
             automaticMotionEvidenceCount++;
             automaticMotionEvidenceAt = Time.unscaledTime + 5f;
@@ -190,8 +190,7 @@ namespace RealtimeHub
             string role = LocalRoleSlug();
             if (automaticTagFlowStage == 1)
             {
-                string joined = isHost ? "room-created" : "room-joined";
-                CaptureInfectionEvidence(joined + "-" + role);
+                CaptureInfectionEvidence((isHost ? "room-created" : "room-joined") + "-" + role);
                 automaticTagFlowStage = 2;
                 automaticTagFlowAt = Time.unscaledTime + 1f;
             }
@@ -301,7 +300,7 @@ namespace RealtimeHub
             }
             if (automaticAllModesStage == 3 && tagRoundRunning && Time.unscaledTime >= tagRoundStartsAt + 0.9f)
             {
-                ApplyTag(LocalId, 2UL);
+                ApplyTag(LocalId, (ulong)LocalLinkRole.Player2);
                 logger.Log("Automatic Normal Tag contact: Player 1 tagged Player 2.");
                 automaticAllModesStage = 4; automaticAllModesAt = Time.unscaledTime + 3f; return;
             }
@@ -312,7 +311,7 @@ namespace RealtimeHub
             }
             if (automaticAllModesStage == 5 && tagRoundRunning && Time.unscaledTime >= tagRoundStartsAt + 0.9f)
             {
-                ApplyTag(LocalId, 2UL);
+                ApplyTag(LocalId, (ulong)LocalLinkRole.Player2);
                 logger.Log("Automatic Infection contact: Player 1 infected Player 2.");
                 automaticAllModesStage = 6; automaticAllModesAt = Time.unscaledTime + 3f; return;
             }
@@ -323,7 +322,7 @@ namespace RealtimeHub
             }
             if (automaticAllModesStage == 7 && tagRoundRunning && Time.unscaledTime >= tagRoundStartsAt + 0.9f)
             {
-                ApplyTag(LocalId, 2UL);
+                ApplyTag(LocalId, (ulong)LocalLinkRole.Player2);
                 logger.Log("Automatic Elimination contact: Player 1 eliminated Player 2.");
                 automaticAllModesStage = 8; automaticAllModesAt = Time.unscaledTime + 4f; return;
             }
@@ -366,7 +365,7 @@ namespace RealtimeHub
             StartTagRound();
         }
 
-        private static string ModeNameForEvidence(TagMode mode)
+        private static string TagModeRulesText(TagMode mode)
         {
             if (mode == TagMode.Normal) return "The tagger transfers on contact; the new tagger freezes for five seconds.";
             return mode == TagMode.Infection ?
@@ -617,7 +616,7 @@ namespace RealtimeHub
             roomError = "";
             pendingRefresh = SteamMatchmaking.LobbyList
                 .WithKeyValue("ast_mod", "see-together")
-                .WithKeyValue("ast_protocol", ((byte)12).ToString())
+                .WithKeyValue("ast_protocol", ProtocolVersion.ToString())
                 .WithSlotsAvailable(1)
                 .FilterDistanceWorldwide()
                 .WithMaxResults(100)

@@ -478,7 +478,7 @@ namespace RealtimeHub
         {
             Rect rect = GUILayoutUtility.GetRect(new GUIContent(text), buttonTextStyle, options);
             bool hover = rect.Contains(Event.current.mousePosition);
-            Color fill = primary ? (hover ? new Color(0.16f, 0.79f, 0.98f, 0.98f) : new Color(0.08f, 0.58f, 0.82f, 0.96f)) : (hover ? new Color(0.20f, 0.29f, 0.40f, 0.92f) : new Color(AppearanceInterval, 0.17f, 0.27f, 0.82f));
+            Color fill = primary ? (hover ? new Color(0.16f, 0.79f, 0.98f, 0.98f) : new Color(0.08f, 0.58f, 0.82f, 0.96f)) : (hover ? new Color(0.20f, 0.29f, 0.40f, 0.92f) : new Color(0.1f, 0.17f, 0.27f, 0.82f));
             DrawSolidRect(new Rect(rect.x + 2f, rect.y + 3f, rect.width, rect.height), new Color(0f, 0f, 0f, 0.24f));
             DrawSolidRect(rect, fill);
             DrawSolidRect(new Rect(rect.x, rect.y, rect.width, 1f), new Color(0.82f, 0.96f, 1f, hover ? 0.88f : 0.48f));
@@ -488,7 +488,7 @@ namespace RealtimeHub
         private bool DrawActionButton(Rect rect, string text, bool primary)
         {
             bool hover = rect.Contains(Event.current.mousePosition);
-            Color fill = primary ? (hover ? new Color(0.16f, 0.79f, 0.98f, 0.98f) : new Color(0.08f, 0.58f, 0.82f, 0.96f)) : (hover ? new Color(0.20f, 0.29f, 0.40f, 0.92f) : new Color(AppearanceInterval, 0.17f, 0.27f, 0.82f));
+            Color fill = primary ? (hover ? new Color(0.16f, 0.79f, 0.98f, 0.98f) : new Color(0.08f, 0.58f, 0.82f, 0.96f)) : (hover ? new Color(0.20f, 0.29f, 0.40f, 0.92f) : new Color(0.1f, 0.17f, 0.27f, 0.82f));
             DrawSolidRect(new Rect(rect.x + 2f, rect.y + 3f, rect.width, rect.height), new Color(0f, 0f, 0f, 0.24f));
             DrawSolidRect(rect, fill);
             DrawSolidRect(new Rect(rect.x, rect.y, rect.width, 1f), new Color(0.82f, 0.96f, 1f, hover ? 0.88f : 0.48f));

@@ -408,50 +408,50 @@ namespace RealtimeHub
                     status = "Local room receive failed: " + ex.Message;
             }
         }
-        private void ProcessPacket(byte[] payload, int length, ulong actualSender, bool relayFromHost)
+        private void ProcessPacket(byte[] payload, int length, ulong actualSender, bool receivedAsHost)
         {
             try {
                 using (MemoryStream stream = new MemoryStream(payload, 0, length, false))
                 using (BinaryReader reader = new BinaryReader(stream)) {
-                    if (reader.ReadUInt32() != PacketMagic || reader.ReadByte() != 12) return;
+                    if (reader.ReadUInt32() != PacketMagic || reader.ReadByte() != ProtocolVersion) return;
                     RoomPacketType type = (RoomPacketType)reader.ReadByte();
                     uint incomingSequence = reader.ReadUInt32();
-                    ulong packetId = reader.ReadUInt64();
-                    if (relayFromHost && packetId != actualSender) return;
-                    if (!relayFromHost && actualSender != HostId) return;
-                    if (packetId == LocalId) return;
-                    RoomPeer peer = EnsurePeer(packetId);
+                    ulong senderId = reader.ReadUInt64();
+                    if (receivedAsHost && senderId != actualSender) return;
+                    if (!receivedAsHost && actualSender != HostId) return;
+                    if (senderId == LocalId) return;
+                    RoomPeer peer = EnsurePeer(senderId);
                     peer.LastReceiveTime = Time.unscaledTime;
                     if (type == RoomPacketType.Hello) {
                         peer.Name = CleanName(reader.ReadString());
                         if (string.IsNullOrEmpty(peer.Name)) peer.Name = "Player";
                         if (isHost) SendRules();
                     } else if (type == RoomPacketType.Leave) {
-                        RemovePeer(packetId);
+                        RemovePeer(senderId);
                     } else if (type == RoomPacketType.State) {
                         ReadStatePacket(reader, peer, incomingSequence);
                     } else if (type == RoomPacketType.Appearance) {
                         ReadAppearancePacket(reader, peer, incomingSequence);
                     } else if (type == RoomPacketType.Rules) {
-                        if (!isHost && packetId == HostId) ReadRules(reader);
+                        if (!isHost && senderId == HostId) ReadRules(reader);
                     } else if (type == RoomPacketType.Death) {
                         if (settings.DeathLink) ApplyRemoteDeath(peer.Name);
                     } else if (type == RoomPacketType.FollowLevel) {
                         string levelId = reader.ReadString();
-                        if (!isHost && packetId == HostId && settings.FollowHostLevel)
+                        if (!isHost && senderId == HostId && settings.FollowHostLevel)
                             FollowHostIntoLevel(levelId);
                     } else if (type == RoomPacketType.ScoreClaim) {
                         string levelId = reader.ReadString();
                         if (isHost && settings.Mode == RoomMode.Competitive)
-                            AwardCompetitiveScore(packetId, levelId);
+                            AwardCompetitiveScore(senderId, levelId);
                     } else if (type == RoomPacketType.TagState) {
                         ReadTagState(reader);
                     } else if (type == RoomPacketType.SessionStart) {
-                        if (!isHost && packetId == HostId) StartRoomSession(false);
+                        if (!isHost && senderId == HostId) StartRoomSession(false);
                     } else if (type == RoomPacketType.SessionEnd) {
-                        if (!isHost && packetId == HostId) ReturnRoomAfterMatch(false);
+                        if (!isHost && senderId == HostId) ReturnRoomAfterMatch(false);
                     } else if (type == RoomPacketType.KickMember) {
-                        if (packetId == HostId) {
+                        if (senderId == HostId) {
                             ulong removedId = reader.ReadUInt64();
                             if (removedId == LocalId) {
                                 LeaveRoom("The host removed you from the room.");
@@ -462,7 +462,7 @@ namespace RealtimeHub
                             } else RemovePeer(removedId);
                         }
                     } else if (type == RoomPacketType.TransferHost) {
-                        if (packetId == HostId) {
+                        if (senderId == HostId) {
                             ulong nextHost = reader.ReadUInt64();
                             ApplyHostTransfer(nextHost);
                         }
@@ -599,7 +599,7 @@ namespace RealtimeHub
                 appearanceHeartbeatTimer > 0) return;
             lastAppearanceHash = hash;
             lastLocationKey = locationKey;
-            appearanceHeartbeatTimer = 2f;
+            appearanceHeartbeatTimer = AppearanceHeartbeat;
             SendPacket(packet, P2PSend.Reliable);
             if (isHost && settings.FollowHostLevel &&
                 location.Kind == PlayerLocationKind.Level &&
@@ -639,7 +639,7 @@ namespace RealtimeHub
             MemoryStream stream = new MemoryStream();
             BinaryWriter writer = new BinaryWriter(stream);
             writer.Write(PacketMagic);
-            writer.Write((byte)12);
+            writer.Write(ProtocolVersion);
             writer.Write((byte)type);
             writer.Write(++sequence);
             writer.Write(LocalId);

@@ -18,7 +18,7 @@ namespace RealtimeHub
 			foreach (KeyValuePair<ulong, RoomPeer> pair in peers)
 			{
 				RoomPeer peer = pair.Value;
-				if (peer.LastReceiveTime > 0f && now - peer.LastReceiveTime > 8f)
+				if (peer.LastReceiveTime > 0f && now - peer.LastReceiveTime > PeerTimeout)
 					peer.Hide();
 			}
 		}
@@ -106,7 +106,7 @@ namespace RealtimeHub
 			foreach (KeyValuePair<ulong, RoomPeer> pair in peers)
 			{
 				RoomPeer peer = pair.Value;
-				bool tooStale = peer.LastReceiveTime <= 0f || Time.unscaledTime - peer.LastReceiveTime > 8f;
+				bool tooStale = peer.LastReceiveTime <= 0f || Time.unscaledTime - peer.LastReceiveTime > PeerTimeout;
 				bool sameWorld = peer.HasLocation && localLocation.SupportsTogether && peer.Location.SupportsTogether && !string.IsNullOrEmpty(localLocation.Id) && localLocation.Id == peer.Location.Id;
 				if (tooStale || !sameWorld || !peer.Snapshot.Valid || !peer.Snapshot.InWorld || !peer.HasAppearance)
 				{
@@ -229,8 +229,7 @@ namespace RealtimeHub
 			{
 				if (lastSafeFloor != null && lastSafeFloor != floor)
 				{
-					Vector3 origin = lastSafeFloor.transform.position;
-					TeleportLocal(lastSafeFloor, origin);
+					TeleportLocal(lastSafeFloor, lastSafeFloor.transform.position);
 					status = "That tile is occupied. You were moved back.";
 				}
 			}
@@ -484,7 +483,7 @@ namespace RealtimeHub
 			roundReturnScheduled = false;
 			tagRoundRunning = false;
 			tagRoundPreparing = true;
-			tagRoundStartsAt = Time.unscaledTime + 5f;
+			tagRoundStartsAt = Time.unscaledTime + TagPreparationSeconds;
 			tagRoundEndsAt = 0f;
 			localEliminated = false;
 			localFrozenUntil = tagRoundStartsAt + 0.25f;

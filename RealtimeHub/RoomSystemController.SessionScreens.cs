@@ -424,7 +424,7 @@ namespace RealtimeHub
 
                 RoomPeer peer = pair.Value;
 
-                if (!peer.HasLocation || Time.unscaledTime - peer.LastReceiveTime > 8f)
+                if (!peer.HasLocation || Time.unscaledTime - peer.LastReceiveTime > PeerTimeout)
 
                     continue;
 
