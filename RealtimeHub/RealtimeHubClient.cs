@@ -511,8 +511,8 @@ namespace RealtimeHub
                     byte[] buffer = localSocket.Receive(ref endpoint);
                     if (!IPAddress.IsLoopback(endpoint.Address) || endpoint.Port != localPeerEndpoint.Port)
                         continue;
-                    ulong localId = localRole == LocalLinkRole.Player1 ? 2UL : 1UL;
-                    ParsePacket(buffer, buffer.Length, localId);
+                    ulong peerId = localRole == LocalLinkRole.Player1 ? 2UL : 1UL;
+                    ParsePacket(buffer, buffer.Length, peerId);
                 }
             }
             catch (SocketException exception)
@@ -1015,8 +1015,7 @@ namespace RealtimeHub
 
         private void ClosePeer()
         {
-            bool local = LocalLinkMode;
-            if (!local && peerSteamId != 0)
+            if (!LocalLinkMode && peerSteamId != 0)
             {
                 try
                 {
@@ -1301,16 +1300,16 @@ namespace RealtimeHub
 
         private static PlanetState CapturePlanetTransform(scrPlanet planet, bool orbitIsClockwise, bool isRed)
         {
-            Transform transform = planet.planetRenderer != null ? planet.planetRenderer.transform : planet.transform;
-            Transform pathRoot = GetPlanetVisualAnchor(planet);
+            Transform pathRoot = planet.planetRenderer != null ? planet.planetRenderer.transform : planet.transform;
+            Transform poseRoot = GetPlanetVisualAnchor(planet);
             return new PlanetState
             {
-                Position = pathRoot.position,
-                RotationZ = pathRoot.eulerAngles.z,
-                Scale = pathRoot.lossyScale,
+                Position = poseRoot.position,
+                RotationZ = poseRoot.eulerAngles.z,
+                Scale = poseRoot.lossyScale,
                 OrbitIsClockwise = orbitIsClockwise,
-                SpritePoses = CaptureSpritePoses(transform, pathRoot),
-                ParticlePoses = CaptureParticlePoses(transform, pathRoot, isRed),
+                SpritePoses = CaptureSpritePoses(pathRoot, poseRoot),
+                ParticlePoses = CaptureParticlePoses(pathRoot, poseRoot, isRed),
             };
         }
 

@@ -475,8 +475,7 @@ namespace RealtimeHub
             }
             for (int i = 0; i < roomListings.Count; i++)
             {
-                var listing = roomListings[i];
-                DrawServerListing(listing);
+                DrawServerListing(roomListings[i]);
             }
             GUILayout.EndScrollView();
         }
