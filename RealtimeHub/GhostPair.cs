@@ -138,15 +138,15 @@ namespace RealtimeHub
                 : new Color(0.18f, 0.3f, 1f, 1f);
             try
             {
-                var sprite = source.sprite != null ? source.sprite.meshRenderer : null;
-                var unitySprite = sprite != null ? sprite.sprite : null;
+                var spriteRenderer = source.sprite != null ? source.sprite.meshRenderer : null;
+                var unitySprite = spriteRenderer != null ? spriteRenderer.sprite : null;
                 var texture = unitySprite != null ? unitySprite.texture : null;
                 if (unitySprite == null || texture == null || !texture.isReadable)
                     return fallback;
 
                 var rect = unitySprite.textureRect;
-                Color bilinear = Color.black;
-                float bilinearWeight = 0f;
+                Color weightedSum = Color.black;
+                float totalWeight = 0f;
                 for (int yy = 1; yy <= 5; yy++)
                 for (int xx = 1; xx <= 5; xx++)
                 {
@@ -155,15 +155,15 @@ namespace RealtimeHub
                     Color sample = texture.GetPixelBilinear((rect.x + rect.width * localX) / texture.width,
                         (rect.y + rect.height * localY) / texture.height);
                     float weight = sample.a * Mathf.Max(sample.r, Mathf.Max(sample.g, sample.b));
-                    bilinear.r += sample.r * weight;
-                    bilinear.g += sample.g * weight;
-                    bilinear.b += sample.b * weight;
-                    bilinearWeight += weight;
+                    weightedSum.r += sample.r * weight;
+                    weightedSum.g += sample.g * weight;
+                    weightedSum.b += sample.b * weight;
+                    totalWeight += weight;
                 }
-                if (bilinearWeight <= 0.001f)
+                if (totalWeight <= 0.001f)
                     return fallback;
 
-                var color = new Color(bilinear.r / bilinearWeight, bilinear.g / bilinearWeight, bilinear.b / bilinearWeight, 1f);
+                var color = new Color(weightedSum.r / totalWeight, weightedSum.g / totalWeight, weightedSum.b / totalWeight, 1f);
                 float strength = Mathf.Max(color.r, Mathf.Max(color.g, color.b));
                 if (strength <= 0.001f)
                     return fallback;
@@ -386,9 +386,9 @@ namespace RealtimeHub
             for (int i = 0; i < layerCount; i++)
             {
                 var layer = layers[i];
-                RemoteLineLayer renderer;
-                if (lineLayers.TryGetValue(layer.Path ?? "", out renderer) && renderer != null)
-                    renderer.Apply(layer, SortingOffset, RemoteAlpha);
+                RemoteLineLayer target;
+                if (lineLayers.TryGetValue(layer.Path ?? "", out target) && target != null)
+                    target.Apply(layer, SortingOffset, RemoteAlpha);
             }
         }
 
@@ -397,12 +397,11 @@ namespace RealtimeHub
             for (int i = 0; i < allParticleLayers.Count; i++)
                 allParticleLayers[i].SeenThisFrame = false;
 
-            int particleCount = layers != null ? layers.Length : 0;
-            for (int i = 0; i < particleCount; i++)
+            int layerCount = layers != null ? layers.Length : 0;
+            for (int i = 0; i < layerCount; i++)
             {
                 var layer = layers[i];
-                bool nativeTrail = IsNativePlanetTrailName(layer.ObjectName);
-                if (nativeTrail)
+                if (IsNativePlanetTrailName(layer.ObjectName))
                     continue;
                 RemoteParticleLayer target;
                 if (!particleLayers.TryGetValue(layer.Path ?? "", out target) || target == null)
@@ -476,15 +475,15 @@ namespace RealtimeHub
 
         static void SetRelativeTransform(Transform sourceRoot, Transform source, Transform target)
         {
-            Vector3 sourceScale = sourceRoot.lossyScale;
-            Vector3 localScale = source.lossyScale;
+            Vector3 rootScale = sourceRoot.lossyScale;
+            Vector3 sourceScale = source.lossyScale;
             target.localPosition = sourceRoot.InverseTransformPoint(source.position);
             target.localRotation = Quaternion.Euler(0f, 0f,
                 Mathf.DeltaAngle(sourceRoot.eulerAngles.z, source.eulerAngles.z));
             target.localScale = new Vector3(
-                SafeDivide(localScale.x, sourceScale.x),
-                SafeDivide(localScale.y, sourceScale.y),
-                SafeDivide(localScale.z, sourceScale.z));
+                SafeDivide(sourceScale.x, rootScale.x),
+                SafeDivide(sourceScale.y, rootScale.y),
+                SafeDivide(sourceScale.z, rootScale.z));
         }
 
         static float SafeDivide(float value, float divisor)

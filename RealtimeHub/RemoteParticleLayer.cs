@@ -25,12 +25,12 @@ namespace RealtimeHub
             nativePlanetTrail = string.Equals(gameObjectName, "Tail", StringComparison.OrdinalIgnoreCase)
                 || string.Equals(gameObjectName, "Sparks", StringComparison.OrdinalIgnoreCase)
                 || string.Equals(gameObjectName, "Core", StringComparison.OrdinalIgnoreCase);
-            string lowerPath = path ?? "";
+            string safePath = path ?? "";
             colorMatchPlanet = nativePlanetTrail || movementBurst
                 || gameObjectName.IndexOf("Trail", StringComparison.OrdinalIgnoreCase) >= 0
                 || gameObjectName.IndexOf("Glitter", StringComparison.OrdinalIgnoreCase) >= 0
-                || lowerPath.IndexOf("Trail", StringComparison.OrdinalIgnoreCase) >= 0
-                || lowerPath.IndexOf("Glitter", StringComparison.OrdinalIgnoreCase) >= 0;
+                || safePath.IndexOf("Trail", StringComparison.OrdinalIgnoreCase) >= 0
+                || safePath.IndexOf("Glitter", StringComparison.OrdinalIgnoreCase) >= 0;
             ParticleSystem.ColorOverLifetimeModule colorOverLifetime = particleSystem.colorOverLifetime;
             lifetimeAlphaKeys = ReadAlphaKeys(colorOverLifetime.color);
         }

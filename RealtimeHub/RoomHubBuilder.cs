@@ -89,7 +89,7 @@ namespace RealtimeHub {
 			}
 			if (PortalBuilt
 				&& root != null
-				&& builtSceneHandle == (int)scene.handle) {
+				&& builtSceneHandle == scene.handle) {
 				return true;
 			}
 			try {
@@ -121,7 +121,7 @@ namespace RealtimeHub {
 					islandSpawnPoint.z = 0f;
 					IslandSpawn = islandSpawnPoint;
 					root = new GameObject("AdofaiSeeTogether_RoomHub");
-					builtSceneHandle = (int)scene.handle;
+					builtSceneHandle = scene.handle;
 					RemoveContinuePortal(formerContinueFloor);
 					SuppressFormerContinuePresentation(scene, true);
 					portalReadyAt = Time.unscaledTime + 2.4f;
@@ -154,7 +154,7 @@ namespace RealtimeHub {
 				return false;
 			}
 			Scene scene = SceneManager.GetActiveScene();
-			if (Built && root != null && builtSceneHandle == (int)scene.handle) {
+			if (Built && root != null && builtSceneHandle == scene.handle) {
 				SuppressFormerContinuePresentation(scene);
 				return true;
 			}

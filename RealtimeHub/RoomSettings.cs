@@ -5,7 +5,7 @@ using UnityEngine;
 using Steamworks.Data;
 namespace RealtimeHub {
 internal static class ParticleTemplateResolver {
-    private static readonly System.Collections.Generic.Dictionary<string, ParticleSystem> Cache = new System.Collections.Generic.Dictionary<string, ParticleSystem>();
+    private static readonly Dictionary<string, ParticleSystem> Cache = new Dictionary<string, ParticleSystem>();
     private static float lastRefreshAt = -100f;
     public static ParticleSystem Resolve(string objectName, string materialName) {
         string key = MakeKey(objectName, materialName);
@@ -134,7 +134,7 @@ internal sealed class RoomPeer {
     public RemoteSnapshot Snapshot;
     public bool HasPreviousSnapshot;
     public float SnapshotReceivedAt;
-    public float SnapshotInterval = 0.008333334f;
+    public float SnapshotInterval = 1f / 120f;
     public int StateSamples;
     public float StateRateWindowStartedAt;
     public bool StableRateReported;
