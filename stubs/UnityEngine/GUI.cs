@@ -39,7 +39,7 @@ namespace UnityEngine
             lastSpots = spots;
         }
 
-        // Queues a click for the next pass; false when that pass drew no such control.
+        // Queues a click for the next pass; it stays Pending when that pass drew no such control.
         internal static void QueueClick(string name, int occurrence)
         {
             clickName = name;
