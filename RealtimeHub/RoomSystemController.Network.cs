@@ -471,7 +471,8 @@ namespace RealtimeHub
                     if (isHost && !isLocalRoom && type != RoomPacketType.Rules &&
                         type != RoomPacketType.TagState && type != RoomPacketType.SessionStart &&
                         type != RoomPacketType.SessionEnd && type != RoomPacketType.KickMember &&
-                        type != RoomPacketType.TransferHost) RelayPacket(payload, length, actualSender);
+                        type != RoomPacketType.TransferHost) RelayPacket(payload, length, actualSender,
+                        type == RoomPacketType.State ? P2PSend.UnreliableNoDelay : P2PSend.Reliable);
                     else if (isHost && isLocalRoom && type != RoomPacketType.Rules &&
                         type != RoomPacketType.TagState) RelayLocalPacket(payload, length, actualSender);
                     UpdateStationBoard();
@@ -671,12 +672,12 @@ namespace RealtimeHub
                 }
             } catch (Exception ex) { status = "Room send failed: " + ex.Message; }
         }
-        private void RelayPacket(byte[] payload, int length, ulong actualSender)
+        private void RelayPacket(byte[] payload, int length, ulong actualSender, P2PSend sendType)
         {
             foreach (KeyValuePair<ulong, RoomPeer> item in peers) {
                 if (item.Key == actualSender) continue;
                 SteamNetworking.SendP2PPacket(new SteamId { Value = item.Key },
-                                              payload, length, Channel, P2PSend.UnreliableNoDelay);
+                                              payload, length, Channel, sendType);
             }
         }
         private void RelayLocalPacket(byte[] payload, int length, ulong actualSender)
