@@ -580,7 +580,9 @@ namespace RealtimeHub
                             status = "Local peer disconnected. Waiting for reconnection.";
                             return;
                         }
+                        bool wasHosting = hosting;
                         ClosePeer();
+                        hosting = wasHosting;
                         status = "Peer disconnected.";
                         return;
                     }
