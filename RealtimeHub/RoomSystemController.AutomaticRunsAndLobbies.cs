@@ -723,8 +723,9 @@ namespace RealtimeHub
                         Settings = new RoomSettings { Name = "Lobby", Description = "", MaxPlayers = 100, IsPublicLobby = true },
                         Members = 0, IsVirtualLobby = true
                     });
-                    status = roomListings.Count == 0 ? "No public rooms found." :
-                        "Found " + roomListings.Count + " room" + (roomListings.Count == 1 ? "." : "s.");
+                    int found = publicLobby == null ? roomListings.Count - 1 : roomListings.Count;
+                    status = found == 0 ? "No public rooms found." :
+                        "Found " + found + " room" + (found == 1 ? "." : "s.");
                 }
                 catch (Exception exc)
                 {
