@@ -209,6 +209,14 @@ namespace RealtimeHub
         {
             if (motionTrail != null)
                 motionTrail.Dispose();
+            foreach (KeyValuePair<string, SpriteRenderer> layer in spriteLayers)
+                if (layer.Value != null && layer.Value.sharedMaterial != null && spriteMaterialNames.ContainsKey(layer.Key))
+                    UnityEngine.Object.Destroy(layer.Value.sharedMaterial);
+            for (int i = 0; i < allLineLayers.Count; i++)
+                if (allLineLayers[i].Renderer != null)
+                    foreach (Material material in allLineLayers[i].Renderer.sharedMaterials)
+                        if (material != null)
+                            UnityEngine.Object.Destroy(material);
             Root = null;
         }
 
@@ -364,6 +372,8 @@ namespace RealtimeHub
             var material = MaterialResolver.Resolve(materialName);
             if (material != null)
             {
+                if (current != null && renderer.sharedMaterial != null)
+                    UnityEngine.Object.Destroy(renderer.sharedMaterial);
                 renderer.sharedMaterial = new Material(material);
                 spriteMaterialNames[pathKey] = normalized;
             }

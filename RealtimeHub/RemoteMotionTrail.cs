@@ -59,6 +59,8 @@ namespace RealtimeHub
                 if (material != null)
                     dustRenderer.sharedMaterial = new Material(material);
             }
+            if (material != null)
+                UnityEngine.Object.Destroy(material);
             dust.Play();
         }
 
@@ -93,6 +95,8 @@ namespace RealtimeHub
 
         public void Dispose()
         {
+            if (dustRenderer != null && dustRenderer.sharedMaterial != null)
+                UnityEngine.Object.Destroy(dustRenderer.sharedMaterial);
             if (dustObject != null)
                 UnityEngine.Object.Destroy(dustObject);
         }
